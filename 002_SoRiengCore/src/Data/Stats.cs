@@ -1,3 +1,5 @@
+using SoRieng.Core.Util;
+
 namespace SoRieng.Core.Data;
 
 /// <summary>
@@ -65,4 +67,117 @@ public sealed record StatsData(
     /// </summary>
     public static StatsData Load(Repo repo) => new(
         repo.LineFacts(), repo.Vouchers(), repo.Expenses(), repo.Repairs(), repo.Payments());
+}
+
+/// <summary>Lọc thống kê: khoảng ngày (null = mọi ngày), loại hàng, công trình.</summary>
+public sealed record StatsFilter(DateRange? Range = null, long? CategoryId = null, long? ProjectId = null);
+
+/// <summary>Tổng chi phí phát sinh của một loại chi (Category = id loại chi, null = chưa chọn loại).</summary>
+public sealed record ExpenseStat(long? Category, long Amount);
+
+/// <summary>Tính các con số của <see cref="Summary"/> trên <see cref="StatsData"/> đã nạp sẵn.</summary>
+public static class Stats
+{
+    private static bool InRange(StatsFilter f, long date) => f.Range is not { } r || r.Contains(date);
+
+    /// <summary>QUOTE lines move neither stock nor money, so no figure uses them.</summary>
+    private static IEnumerable<LineFact> Lines(IEnumerable<LineFact> facts, StatsFilter f) => facts.Where(l =>
+        l.Type != "QUOTE" && InRange(f, l.Date)
+        && (f.CategoryId is null || l.CategoryId == f.CategoryId)
+        && (f.ProjectId is null || l.ProjectId == f.ProjectId));
+
+    private static long Sum(IEnumerable<LineFact> ls, string type, Func<LineFact, long> v) =>
+        ls.Where(l => l.Type == type).Sum(v);
+
+    private static long Amount(LineFact l) => l.Qty * l.UnitPrice;
+    private static long Cost(LineFact l) => l.Qty * l.CostPrice;
+
+    public static Summary Summarize(StatsData data, StatsFilter f)
+    {
+        var ls = Lines(data.Facts, f).ToList();
+        var s = new Summary
+        {
+            InAmount = Sum(ls, "IN", Amount),
+            RetOutAmount = Sum(ls, "RET_OUT", Amount),
+            SalesAmount = Sum(ls, "OUT", Amount),
+            ReturnAmount = Sum(ls, "RET_IN", Amount),
+            // Goods a customer brings back return to stock at the cost they left with.
+            Cogs = Sum(ls, "OUT", Cost) - Sum(ls, "RET_IN", Cost),
+            UseCost = Sum(ls, "USE", Cost),
+            // ADJ lines carry the signed difference at average cost: a surplus is positive.
+            AdjNet = Sum(ls, "ADJ", Amount),
+            InQty = (int)Sum(ls, "IN", l => l.Qty),
+            OutQty = (int)Sum(ls, "OUT", l => l.Qty),
+            InVouchers = ls.Where(l => l.Type == "IN").Select(l => l.VoucherId).Distinct().Count(),
+            OutVouchers = ls.Where(l => l.Type == "OUT").Select(l => l.VoucherId).Distinct().Count(),
+        };
+        // A category filter keeps only the line figures: fees, discounts, expenses, repairs and
+        // payments belong to no product category.
+        if (f.CategoryId is not null) { return s; }
+
+        var vs = data.Vouchers.Where(v => v.Type != "QUOTE" && InRange(f, v.Date)
+            && (f.ProjectId is null || v.ProjectId == f.ProjectId)).ToList();
+        var es = data.Expenses.Where(e => InRange(f, e.Date)
+            && (f.ProjectId is null || e.ProjectId == f.ProjectId)).ToList();
+        // A repair counts once the device is back with the customer: its charge and cost are then
+        // final, and ReturnedDate is when that happened. Repairs are tied to no project.
+        var rs = data.Repairs.Where(r => f.ProjectId is null && r.ReturnedDate is { } d && InRange(f, d)).ToList();
+        // A payment belongs to the project of its voucher; one without a voucher to none.
+        var projectOf = data.Vouchers.ToDictionary(v => v.Id, v => v.ProjectId);
+        var ps = data.Payments.Where(p => InRange(f, p.Date) && (f.ProjectId is null
+            || (p.VoucherId is { } vid && projectOf.TryGetValue(vid, out var pid) && pid == f.ProjectId))).ToList();
+
+        // Cash is money that really moved: payments received or paid, and expenses, which are
+        // recorded as paid. Repairs keep no payment record, so they are left out of cash.
+        return s with
+        {
+            Discount = vs.Where(v => v.Type == "OUT").Sum(v => v.Discount),
+            VoucherFees = vs.Sum(v => v.ShippingFee + v.OtherFee),
+            Expenses = es.Sum(e => e.Amount),
+            RepairCharge = rs.Sum(r => r.Charge),
+            RepairCost = rs.Sum(r => r.Cost),
+            CashIn = ps.Where(p => p.Type == "RECEIVE").Sum(p => p.Amount),
+            CashOut = ps.Where(p => p.Type == "PAY").Sum(p => p.Amount) + es.Sum(e => e.Amount),
+        };
+    }
+
+    /// <summary>Twelve summaries, January first, each over that month of <paramref name="year"/>.</summary>
+    public static IReadOnlyList<Summary> Monthly(StatsData data, int year, StatsFilter f) =>
+        Enumerable.Range(1, 12).Select(m => Summarize(data, f with { Range = DateRange.Month(year, m) })).ToList();
+
+    /// <summary>Sales per product net of customer returns (discounts are per voucher, so not
+    /// spread over products), highest revenue first.</summary>
+    public static IReadOnlyList<ProductStat> TopProducts(IReadOnlyList<LineFact> facts, StatsFilter f) =>
+        Lines(facts, f).Where(l => l.Type is "OUT" or "RET_IN")
+            .GroupBy(l => l.ProductId)
+            .Select(g =>
+            {
+                var ls = g.ToList();
+                long revenue = Sum(ls, "OUT", Amount) - Sum(ls, "RET_IN", Amount);
+                return new ProductStat(g.Key, ls[0].Model, ls[0].Name, (int)(Sum(ls, "OUT", l => l.Qty) - Sum(ls, "RET_IN", l => l.Qty)),
+                    revenue, revenue - Sum(ls, "OUT", Cost) + Sum(ls, "RET_IN", Cost));
+            })
+            .OrderByDescending(p => p.Revenue).ThenByDescending(p => p.Qty).ToList();
+
+    /// <summary>Per product category: purchases net of returns to suppliers, sales net of
+    /// customer returns, and the gross profit on them; highest sales first.</summary>
+    public static IReadOnlyList<GroupStat> ByCategory(IReadOnlyList<LineFact> facts, StatsFilter f) =>
+        Lines(facts, f).GroupBy(l => l.CategoryId)
+            .Select(g =>
+            {
+                var ls = g.ToList();
+                long outAmount = Sum(ls, "OUT", Amount) - Sum(ls, "RET_IN", Amount);
+                return new GroupStat(g.Key, Sum(ls, "IN", Amount) - Sum(ls, "RET_OUT", Amount), outAmount,
+                    outAmount - Sum(ls, "OUT", Cost) + Sum(ls, "RET_IN", Cost));
+            })
+            .OrderByDescending(x => x.OutAmount).ToList();
+
+    /// <summary>Expenses per expense category, largest first. Under a product category filter
+    /// there are none, as in <see cref="Summarize"/>.</summary>
+    public static IReadOnlyList<ExpenseStat> ExpensesByCategory(IReadOnlyList<Expense> expenses, StatsFilter f) =>
+        f.CategoryId is not null ? [] : expenses
+            .Where(e => InRange(f, e.Date) && (f.ProjectId is null || e.ProjectId == f.ProjectId))
+            .GroupBy(e => e.CategoryId)
+            .Select(g => new ExpenseStat(g.Key, g.Sum(e => e.Amount)))
+            .OrderByDescending(x => x.Amount).ToList();
 }
