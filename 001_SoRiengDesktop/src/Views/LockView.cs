@@ -14,11 +14,8 @@ using Avalonia.Platform;
 
 namespace SoRieng.Desktop.Views;
 
-public class LockView : UserControl
+public partial class LockView : UserControl
 {
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    internal global::Avalonia.Controls.TextBox Pw;
-
     public LockView()
     {
         // Loads the XAML and fills Pw; nothing may use Pw before this.
@@ -31,17 +28,5 @@ public class LockView : UserControl
         // Focusing on load lets the user type the password at once. Pw is found by its XAML name,
         // so renaming that TextBox leaves it null and this call throws.
         Pw.Focus();
-    }
-
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(global::System.Boolean loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        Pw = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBox>("Pw");
     }
 }

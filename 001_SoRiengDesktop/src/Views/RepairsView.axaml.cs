@@ -5,7 +5,7 @@ using SoRieng.Desktop.ViewModels;
 
 namespace SoRieng.Desktop.Views;
 
-public class RepairsView : UserControl
+public partial class RepairsView : UserControl
 {
     public RepairsView() => InitializeComponent();
 
@@ -16,14 +16,5 @@ public class RepairsView : UserControl
     {
         if (DataContext is RepairsViewModel vm)
             vm.EditCommand.Execute(null);
-    }
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            Avalonia.Markup.Xaml.XamlLoader.Load(this);
-        }
     }
 }
