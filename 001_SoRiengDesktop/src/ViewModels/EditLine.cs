@@ -54,7 +54,7 @@ public sealed partial class EditLine : ObservableObject
     {
         Product = p; Stock = stock; AvgCost = avgCost; CheckStock = checkStock;
         // A zero price shows as an empty box rather than "0".
-        _qtyText = qty.ToString(); _priceText = price == 0 ? "" : Util.Fmt.Num(price);
+        _qtyText = qty.ToString(); _priceText = price == 0 ? "" : Core.Util.Fmt.Num(price);
         _serialsText = string.Join(" | ", serials); _note = note;
     }
 

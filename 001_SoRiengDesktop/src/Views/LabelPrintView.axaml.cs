@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using SoRieng.Desktop.Services;
 using SoRieng.Desktop.ViewModels;
-using SoRieng.Reports;
 
 namespace SoRieng.Desktop.Views;
 
