@@ -123,6 +123,8 @@ public sealed class ExpenseCategory
     public int SortOrder { get; set; }
     /// <summary>Loại hệ thống (vd. "Hao hụt kiểm kê"): không đổi tên, không xoá.</summary>
     public bool System { get; set; }
+
+    public ExpenseCategory Copy() => (ExpenseCategory)MemberwiseClone();
 }
 
 public sealed class Project
