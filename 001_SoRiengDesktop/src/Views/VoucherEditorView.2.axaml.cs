@@ -13,19 +13,6 @@ namespace SoRieng.Desktop.Views;
 
 public partial class VoucherEditorView : UserControl
 {
-    public VoucherEditorView()
-    {
-        InitializeComponent();
-        // Items that are not a Product never match. The query is checked against stock code, model
-        // and name together.
-        ProductBox.ItemFilter = (q, item) =>
-            item is Product p && Text.Matches(q, new[] { p.Sku, p.Model, p.Name });
-        // Picking a suggestion replaces the search text with an empty string, so the box is blank
-        // again after every choice.
-        ProductBox.ItemSelector = (text, item) => "";
-        ProductBox.ItemTemplate = CreateProductTemplate();
-    }
-
     private static FuncDataTemplate<Product> CreateProductTemplate() =>
         new FuncDataTemplate<Product>((_, _) => new StackPanel
         {

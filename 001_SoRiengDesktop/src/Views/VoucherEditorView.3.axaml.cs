@@ -11,11 +11,6 @@ namespace SoRieng.Desktop.Views;
 // One editable line: item, quantity, unit price, serial numbers, amount, with a delete button.
 public partial class VoucherEditorView : UserControl
 {
-    public VoucherEditorView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildLineTemplate()
     {
         var border = new Border
@@ -40,7 +35,7 @@ public partial class VoucherEditorView : UserControl
         name.Bind(TextBlock.TextProperty, new Binding("Product.Name"));
         // Long codes are cut with an ellipsis at the column's width.
         var code = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-        code.Bind(TextBlock.TextProperty, new Binding("Sku"));
+        code.Bind(TextBlock.TextProperty, new Binding("Product.Sku"));
         code.Classes.Add("muted");
         grid.Children.Add(new StackPanel
         {
@@ -50,21 +45,21 @@ public partial class VoucherEditorView : UserControl
 
         var quantity = new TextBox { HorizontalContentAlignment = HorizontalAlignment.Right };
         Grid.SetColumn(quantity, 1);
-        quantity.Bind(TextBox.TextProperty, new Binding("Quantity"));
-        // The box carries the "short" class only while IsShort is true.
-        quantity.BindClass("short", new Binding("IsShort"), null!);
+        quantity.Bind(TextBox.TextProperty, new Binding("QtyText"));
+        // The box carries the "short" class only while Short is true.
+        quantity.BindClass("short", new Binding("Short"), null!);
         grid.Children.Add(quantity);
 
         var unitPrice = new TextBox { HorizontalContentAlignment = HorizontalAlignment.Right };
         Grid.SetColumn(unitPrice, 2);
-        unitPrice.Bind(TextBox.TextProperty, new Binding("UnitPrice"));
+        unitPrice.Bind(TextBox.TextProperty, new Binding("PriceText"));
         grid.Children.Add(unitPrice);
 
         var serials = new DockPanel();
         Grid.SetColumn(serials, 3);
-        // When TracksSerial is false the panel hides, but the fixed 240 column still takes its
+        // When CanSerial is false the panel hides, but the fixed 240 column still takes its
         // width.
-        serials.Bind(Visual.IsVisibleProperty, new Binding("TracksSerial"));
+        serials.Bind(Visual.IsVisibleProperty, new Binding("CanSerial"));
         var pickSerials = new Button
         {
             Content = "…",
@@ -84,7 +79,7 @@ public partial class VoucherEditorView : UserControl
         pickSerials.Bind(Button.CommandParameterProperty, new Binding());
         serials.Children.Add(pickSerials);
         var serialNumbers = new TextBox();
-        serialNumbers.Bind(TextBox.TextProperty, new Binding("SerialNumbers"));
+        serialNumbers.Bind(TextBox.TextProperty, new Binding("SerialsText"));
         serials.Children.Add(serialNumbers);
         grid.Children.Add(serials);
 
@@ -95,7 +90,7 @@ public partial class VoucherEditorView : UserControl
             FontWeight = FontWeight.SemiBold,
         };
         Grid.SetColumn(amount, 4);
-        amount.Bind(TextBlock.TextProperty, new Binding("Amount") { Converter = Conv.Money });
+        amount.Bind(TextBlock.TextProperty, new Binding("Total") { Converter = Conv.Money });
         grid.Children.Add(amount);
 
         var remove = new Button

@@ -8,6 +8,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using SoRieng.Core.Data;
@@ -18,10 +19,7 @@ namespace SoRieng.Desktop.Views;
 
 public partial class VoucherEditorView : UserControl
 {
-    public VoucherEditorView()
-    {
-        InitializeComponent();
-    }
+    private AutoCompleteBox SearchBox = null!;
 
     /// <summary>
     /// Builds the tree in code and registers SearchBox in this control's name scope so it can be
@@ -31,18 +29,18 @@ public partial class VoucherEditorView : UserControl
     {
         var nameScope = new NameScope();
 
-        var searchBox = new AutoCompleteBox
+        SearchBox = new AutoCompleteBox
         {
             Name = "SearchBox",
-            [!AutoCompleteBox.TextProperty] = new Binding("SearchText"),
-            [!AutoCompleteBox.SelectedItemProperty] = new Binding("SelectedSearchProduct"),
-            [!AutoCompleteBox.ItemsSourceProperty] = new Binding("SearchResults"),
+            [!AutoCompleteBox.TextProperty] = new Binding("Search"),
+            [!AutoCompleteBox.SelectedItemProperty] = new Binding("SearchPick"),
+            [!AutoCompleteBox.ItemsSourceProperty] = new Binding("AllProducts"),
             FilterMode = AutoCompleteFilterMode.Custom,
             MinimumPrefixLength = 1,
             Watermark = "Gõ model / mã / tên, hoặc quét mã vạch – tem QR – SN rồi nhấn Enter",
-            ItemTemplate = new FuncDataTemplate<Product>((_, _) => BuildProductItem())
+            ItemTemplate = CreateProductTemplate()
         };
-        nameScope.Register("SearchBox", searchBox);
+        nameScope.Register("SearchBox", SearchBox);
 
         Content = new StackPanel
         {
@@ -85,18 +83,18 @@ public partial class VoucherEditorView : UserControl
                         new StackPanel
                         {
                             [Grid.ColumnProperty] = 2,
-                            [!Visual.IsVisibleProperty] = new Binding("ShowParty"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasPartner"),
                             Children =
                             {
                                 new TextBlock
                                 {
                                     Classes = { "label" },
-                                    [!TextBlock.TextProperty] = new Binding("Kind.PartyLabel")
+                                    [!TextBlock.TextProperty] = new Binding("Ui.PartnerLabel")
                                 },
                                 new AutoCompleteBox
                                 {
-                                    [!AutoCompleteBox.TextProperty] = new Binding("PartyName"),
-                                    [!AutoCompleteBox.ItemsSourceProperty] = new Binding("PartyNames"),
+                                    [!AutoCompleteBox.TextProperty] = new Binding("PartnerName"),
+                                    [!AutoCompleteBox.ItemsSourceProperty] = new Binding("PartnerNames"),
                                     FilterMode = AutoCompleteFilterMode.ContainsOrdinal,
                                     MinimumPrefixLength = 1,
                                     Watermark = "Gõ tên, chưa có sẽ tự tạo"
@@ -106,24 +104,24 @@ public partial class VoucherEditorView : UserControl
                         new StackPanel
                         {
                             [Grid.ColumnProperty] = 3,
-                            [!Visual.IsVisibleProperty] = new Binding("ShowParty"),
+                            [!Visual.IsVisibleProperty] = new Binding("HasPartner"),
                             Children =
                             {
                                 new TextBlock { Classes = { "label" }, Text = "Số điện thoại" },
-                                new TextBox { [!TextBox.TextProperty] = new Binding("PartyPhone") }
+                                new TextBox { [!TextBox.TextProperty] = new Binding("PartnerPhone") }
                             }
                         },
                         new StackPanel
                         {
                             [Grid.ColumnProperty] = 2,
-                            [!Visual.IsVisibleProperty] = new Binding("Kind.IsExpense"),
+                            [!Visual.IsVisibleProperty] = new Binding("Ui.Reason"),
                             Children =
                             {
                                 new TextBlock { Classes = { "label" }, Text = "Lý do (tính vào loại chi phí)" },
                                 new ComboBox
                                 {
-                                    [!ItemsControl.ItemsSourceProperty] = new Binding("ExpenseCategories"),
-                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedExpenseCategory"),
+                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Reasons"),
+                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("Reason"),
                                     HorizontalAlignment = HorizontalAlignment.Stretch
                                 }
                             }
@@ -138,7 +136,7 @@ public partial class VoucherEditorView : UserControl
                                 new ComboBox
                                 {
                                     [!ItemsControl.ItemsSourceProperty] = new Binding("Projects"),
-                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedProject"),
+                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("Project"),
                                     HorizontalAlignment = HorizontalAlignment.Stretch
                                 }
                             }
@@ -177,7 +175,7 @@ public partial class VoucherEditorView : UserControl
                                         VerticalAlignment = VerticalAlignment.Center,
                                         Margin = new Thickness(0, 0, 16, 0)
                                     },
-                                    searchBox
+                                    SearchBox
                                 }
                             },
                             new Grid
@@ -193,14 +191,14 @@ public partial class VoucherEditorView : UserControl
                                     {
                                         [Grid.ColumnProperty] = 2,
                                         Classes = { "label" },
-                                        [!TextBlock.TextProperty] = new Binding("Kind.PriceLabel")
+                                        [!TextBlock.TextProperty] = new Binding("Ui.PriceLabel")
                                     },
                                     new TextBlock
                                     {
                                         [Grid.ColumnProperty] = 3,
                                         Classes = { "label" },
                                         Text = "Số serial (SN), cách nhau |",
-                                        [!Visual.IsVisibleProperty] = new Binding("Kind.ShowSerial")
+                                        [!Visual.IsVisibleProperty] = new Binding("Ui.Serials")
                                     },
                                     new TextBlock
                                     {
@@ -214,14 +212,14 @@ public partial class VoucherEditorView : UserControl
                             new ItemsControl
                             {
                                 [!ItemsControl.ItemsSourceProperty] = new Binding("Lines"),
-                                ItemTemplate = new FuncDataTemplate<EditLine>((_, _) => BuildLineItem())
+                                ItemTemplate = new FuncDataTemplate<EditLine>((_, _) => BuildLineTemplate())
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("Warning"),
+                                [!TextBlock.TextProperty] = new Binding("ShortWarning"),
                                 [!TextBlock.ForegroundProperty] = this.GetResourceObservable("Warn").ToBinding(),
                                 TextWrapping = TextWrapping.Wrap,
-                                [!Visual.IsVisibleProperty] = new Binding("Warning")
+                                [!Visual.IsVisibleProperty] = new Binding("ShortWarning")
                                 {
                                     Converter = StringConverters.IsNotNullOrEmpty
                                 }
@@ -244,12 +242,12 @@ public partial class VoucherEditorView : UserControl
                                 {
                                     ColumnDefinitions = new ColumnDefinitions("*,*,*"),
                                     ColumnSpacing = 12,
-                                    [!Visual.IsVisibleProperty] = new Binding("Kind.ShowCharges"),
+                                    [!Visual.IsVisibleProperty] = new Binding("Ui.Fees"),
                                     Children =
                                     {
                                         new StackPanel
                                         {
-                                            [!Visual.IsVisibleProperty] = new Binding("Kind.IsSale"),
+                                            [!Visual.IsVisibleProperty] = new Binding("Ui.Discount"),
                                             Children =
                                             {
                                                 new TextBlock { Classes = { "label" }, Text = "Giảm giá cho khách" },
@@ -271,19 +269,19 @@ public partial class VoucherEditorView : UserControl
                                             Children =
                                             {
                                                 new TextBlock { Classes = { "label" }, Text = "Chi phí khác (lắp đặt, hoa hồng…)" },
-                                                new TextBox { [!TextBox.TextProperty] = new Binding("OtherCostText") }
+                                                new TextBox { [!TextBox.TextProperty] = new Binding("OtherFeeText") }
                                             }
                                         }
                                     }
                                 },
                                 new StackPanel
                                 {
-                                    [!Visual.IsVisibleProperty] = new Binding("Kind.IsSale"),
+                                    [!Visual.IsVisibleProperty] = new Binding("Ui.Discount"),
                                     Children =
                                     {
                                         new StackPanel
                                         {
-                                            [!Visual.IsVisibleProperty] = new Binding("!Kind.ShowCharges"),
+                                            [!Visual.IsVisibleProperty] = new Binding("!Ui.Fees"),
                                             Children =
                                             {
                                                 new TextBlock { Classes = { "label" }, Text = "Giảm giá cho khách" },
@@ -306,8 +304,8 @@ public partial class VoucherEditorView : UserControl
                                     {
                                         new CheckBox
                                         {
-                                            [!ContentControl.ContentProperty] = new Binding("Kind.PaidNowLabel"),
-                                            [!ToggleButton.IsCheckedProperty] = new Binding("IsPaidInFull"),
+                                            [!ContentControl.ContentProperty] = new Binding("Ui.PaidLabel"),
+                                            [!ToggleButton.IsCheckedProperty] = new Binding("PaidFull"),
                                             VerticalAlignment = VerticalAlignment.Bottom
                                         },
                                         new StackPanel
@@ -321,17 +319,17 @@ public partial class VoucherEditorView : UserControl
                                                 },
                                                 new TextBox
                                                 {
-                                                    [!TextBox.TextProperty] = new Binding("PaidAmountText"),
+                                                    [!TextBox.TextProperty] = new Binding("PaidNowText"),
                                                     Width = 200,
                                                     HorizontalAlignment = HorizontalAlignment.Left,
-                                                    [!InputElement.IsEnabledProperty] = new Binding("!IsPaidInFull")
+                                                    [!InputElement.IsEnabledProperty] = new Binding("!PaidFull")
                                                 }
                                             }
                                         },
                                         new ComboBox
                                         {
-                                            [!ItemsControl.ItemsSourceProperty] = new Binding("PaymentMethods"),
-                                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedPaymentMethod"),
+                                            [!ItemsControl.ItemsSourceProperty] = new Binding("PayMethods"),
+                                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("PayMethod"),
                                             VerticalAlignment = VerticalAlignment.Bottom,
                                             Width = 150
                                         }
@@ -341,7 +339,7 @@ public partial class VoucherEditorView : UserControl
                                 {
                                     Classes = { "card" },
                                     Padding = new Thickness(12),
-                                    [!Visual.IsVisibleProperty] = new Binding("HasPayments"),
+                                    [!Visual.IsVisibleProperty] = new Binding("ShowPayments"),
                                     Child = new StackPanel
                                     {
                                         Spacing = 6,
@@ -397,7 +395,7 @@ public partial class VoucherEditorView : UserControl
                                     new TextBlock
                                     {
                                         [Grid.ColumnProperty] = 1,
-                                        [!TextBlock.TextProperty] = new Binding("SubtotalText")
+                                        [!TextBlock.TextProperty] = new Binding("AmountText")
                                     },
                                     new TextBlock
                                     {
@@ -409,7 +407,7 @@ public partial class VoucherEditorView : UserControl
                                     {
                                         [Grid.RowProperty] = 1,
                                         [Grid.ColumnProperty] = 1,
-                                        [!TextBlock.TextProperty] = new Binding("TotalText"),
+                                        [!TextBlock.TextProperty] = new Binding("NetText"),
                                         FontWeight = FontWeight.Bold,
                                         FontSize = 18,
                                         [!TextBlock.ForegroundProperty] = this.GetResourceObservable("Brand").ToBinding()
@@ -436,7 +434,7 @@ public partial class VoucherEditorView : UserControl
                 },
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("StatusMessage"),
+                    [!TextBlock.TextProperty] = new Binding("Error"),
                     [!TextBlock.ForegroundProperty] = this.GetResourceObservable("Brand").ToBinding()
                 },
                 new DockPanel
@@ -455,24 +453,24 @@ public partial class VoucherEditorView : UserControl
                                     Classes = { "danger" },
                                     Content = "Xoá phiếu",
                                     [!Button.CommandProperty] = new Binding("DeleteCommand"),
-                                    [!Visual.IsVisibleProperty] = new Binding("CanDelete")
+                                    [!Visual.IsVisibleProperty] = new Binding("IsExisting")
                                 },
                                 new Button
                                 {
                                     Content = "Chuyển thành phiếu bán",
-                                    [!Button.CommandProperty] = new Binding("ConvertToSaleCommand"),
-                                    [!Visual.IsVisibleProperty] = new Binding("CanConvertToSale")
+                                    [!Button.CommandProperty] = new Binding("ToSaleCommand"),
+                                    [!Visual.IsVisibleProperty] = new Binding("IsQuote")
                                 },
                                 new Button
                                 {
                                     Content = "Khách trả hàng",
-                                    [!Button.CommandProperty] = new Binding("ReturnCommand"),
-                                    [!Visual.IsVisibleProperty] = new Binding("CanReturn")
+                                    [!Button.CommandProperty] = new Binding("ToReturnCommand"),
+                                    [!Visual.IsVisibleProperty] = new Binding("IsSale")
                                 },
                                 new Button
                                 {
                                     Content = "In PDF",
-                                    [!Button.CommandProperty] = new Binding("PrintCommand"),
+                                    [!Button.CommandProperty] = new Binding("PrintPdfCommand"),
                                     [!Visual.IsVisibleProperty] = new Binding("CanPrint"),
                                     [ToolTip.TipProperty] = "In theo nội dung đã lưu"
                                 }
@@ -508,4 +506,8 @@ public partial class VoucherEditorView : UserControl
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
     }
+
+    // One payment row: date · amount · method, note, with a delete button (VoucherEditorView.axaml).
+    private static Control BuildPaymentItem() =>
+        (Control)AvaloniaXamlLoader.Load(new Uri("avares://SoRieng/src/Views/VoucherEditorView.axaml"));
 }

@@ -6,6 +6,7 @@ using SoRieng.Desktop.ViewModels;
 
 namespace SoRieng.Desktop.Views;
 
+/// <summary>Voucher editor dialog UI.</summary>
 public partial class VoucherEditorView : UserControl
 {
     public VoucherEditorView()
