@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using SoRieng.Core.Data;
 using SoRieng.Desktop.ViewModels;
-using SoRieng.Desktop.Printing;
 
 namespace SoRieng.Desktop.Views;
 
