@@ -250,7 +250,7 @@ public sealed partial class MoreViewModel : PageViewModel
     private async Task BackupNow()
     {
         string file = "";
-        if (await Ui.Run(() => file = AppState.Backup.BackupToFolder(BackupDir, manual: false)))
+        if (await Ui.Run(() => file = AppState.Backup.BackupToFolder(BackupDir, auto: false)))
         {
             LoadBackup();
             await Ui.Info("Đã sao lưu:\n" + file + "\n\nFile được mã hoá bằng mật khẩu chính. Khôi phục cần đúng mật khẩu này.");

@@ -15,14 +15,14 @@ namespace SoRieng.Desktop.Views
     public partial class MoreView : UserControl
     {
         /// <summary>
-        /// Builds the whole view in code; no XAML is loaded. SelectedTabIndex is an index into the
+        /// Builds the whole view in code; no XAML is loaded. SelectedTab is an index into the
         /// Items list below, so reordering the Build calls changes which tab each index opens.
         /// </summary>
         private void InitializeComponent()
         {
             var tabs = new TabControl
             {
-                [!TabControl.SelectedIndexProperty] = new Binding("SelectedTabIndex"),
+                [!TabControl.SelectedIndexProperty] = new Binding("SelectedTab"),
                 Items =
                 {
                     BuildShopTab(),
@@ -57,13 +57,13 @@ namespace SoRieng.Desktop.Views
         private TabItem BuildShopTab()
         {
             // The template is typed to VietQr.Bank, so it only applies to items of that type in
-            // Banks. SelectedBank should be one of the items in Banks, or the picker shows no
+            // Banks. ShopBank should be one of the items in Banks, or the picker shows no
             // selection.
             var bankPicker = new ComboBox
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 [!ComboBox.ItemsSourceProperty] = new Binding("Banks"),
-                [!ComboBox.SelectedItemProperty] = new Binding("SelectedBank"),
+                [!ComboBox.SelectedItemProperty] = new Binding("ShopBank"),
                 ItemTemplate = new FuncDataTemplate<SoRieng.Core.IO.VietQr.Bank>((bank, _) => BuildBankItem(bank)),
             };
 
@@ -82,11 +82,11 @@ namespace SoRieng.Desktop.Views
                     Label("Ngân hàng nhận tiền (in mã VietQR lên phiếu)"),
                     bankPicker,
                     Label("Số tài khoản"),
-                    BoundTextBox("BankAccountNo"),
+                    BoundTextBox("BankAccount"),
                     Label("Chủ tài khoản (viết HOA không dấu)"),
-                    BoundTextBox("BankAccountName"),
+                    BoundTextBox("BankHolder"),
                     Label("Lời cảm ơn cuối phiếu"),
-                    BoundTextBox("ThankYouNote"),
+                    BoundTextBox("InvoiceNote"),
                     CommandButton("Lưu thông tin", "SaveShopCommand", "primary", new Thickness(0, 8, 0, 0)),
                 },
             };
@@ -119,7 +119,7 @@ namespace SoRieng.Desktop.Views
                         Children =
                         {
                             CommandButton("Chọn ảnh…", "PickLogoCommand"),
-                            CommandButton("Bỏ logo", "RemoveLogoCommand"),
+                            CommandButton("Bỏ logo", "ClearLogoCommand"),
                         },
                     },
                     Muted("Đổi logo xong bấm Lưu thông tin."),
@@ -208,13 +208,13 @@ namespace SoRieng.Desktop.Views
                             new TextBlock
                             {
                                 // The struck-through list price and the discount note share the
-                                // HasDiscount flag, so they always appear or hide together. The
+                                // IsLaunchPrice flag, so they always appear or hide together. The
                                 // bold PriceText is always shown.
                                 [!TextBlock.TextProperty] = new Binding("ListPriceText"),
                                 TextDecorations = TextDecorations.Strikethrough,
                                 Classes = { "muted" },
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!IsVisibleProperty] = new Binding("HasDiscount"),
+                                [!IsVisibleProperty] = new Binding("IsLaunchPrice"),
                             },
                             new TextBlock
                             {
@@ -225,22 +225,22 @@ namespace SoRieng.Desktop.Views
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("DiscountNote"),
+                                [!TextBlock.TextProperty] = new Binding("LaunchText"),
                                 Classes = { "muted" },
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!IsVisibleProperty] = new Binding("HasDiscount"),
+                                [!IsVisibleProperty] = new Binding("IsLaunchPrice"),
                             },
                         },
                     },
                     Label("Chuyển khoản"),
                     new SelectableTextBlock
                     {
-                        [!SelectableTextBlock.TextProperty] = new Binding("BankTransferInfo"),
+                        [!SelectableTextBlock.TextProperty] = new Binding("BankText"),
                     },
                     Label("Nội dung chuyển khoản"),
                     new SelectableTextBlock
                     {
-                        [!SelectableTextBlock.TextProperty] = new Binding("TransferContent"),
+                        [!SelectableTextBlock.TextProperty] = new Binding("TransferNote"),
                         FontWeight = FontWeight.SemiBold,
                     },
                     new StackPanel
@@ -250,8 +250,8 @@ namespace SoRieng.Desktop.Views
                         Margin = new Thickness(0, 4, 0, 0),
                         Children =
                         {
-                            CommandButton("Gửi email mua", "SendPurchaseEmailCommand"),
-                            CommandButton("Chép thông tin mua", "CopyPurchaseInfoCommand"),
+                            CommandButton("Gửi email mua", "EmailOrderCommand"),
+                            CommandButton("Chép thông tin mua", "CopyOrderCommand"),
                         },
                     },
                     new TextBlock
@@ -273,7 +273,7 @@ namespace SoRieng.Desktop.Views
                 VerticalAlignment = VerticalAlignment.Top,
                 Child = new Image
                 {
-                    [!Image.SourceProperty] = new Binding("PaymentQrImage"),
+                    [!Image.SourceProperty] = new Binding("PayQr"),
                     Width = 230,
                     Height = 230,
                 },
@@ -325,7 +325,7 @@ namespace SoRieng.Desktop.Views
                                     DockedButton("Kích hoạt", "ActivateCommand", "primary"),
                                     new TextBox
                                     {
-                                        [!TextBox.TextProperty] = new Binding("LicenseKey"),
+                                        [!TextBox.TextProperty] = new Binding("KeyInput"),
                                         Watermark = "Dán key người bán gửi",
                                     },
                                 },
@@ -338,7 +338,7 @@ namespace SoRieng.Desktop.Views
 
         /// <summary>
         /// The backup folder box is read-only, so the folder changes only through
-        /// ChangeBackupFolderCommand.
+        /// PickBackupDirCommand.
         /// </summary>
         private TabItem BuildBackupTab()
         {
@@ -379,13 +379,13 @@ namespace SoRieng.Desktop.Views
                                         Margin = new Thickness(8, 0, 0, 0),
                                         Children =
                                         {
-                                            CommandButton("Đổi…", "ChangeBackupFolderCommand"),
-                                            CommandButton("Mở", "OpenBackupFolderCommand"),
+                                            CommandButton("Đổi…", "PickBackupDirCommand"),
+                                            CommandButton("Mở", "OpenBackupDirCommand"),
                                         },
                                     },
                                     new TextBox
                                     {
-                                        [!TextBox.TextProperty] = new Binding("BackupFolder"),
+                                        [!TextBox.TextProperty] = new Binding("BackupDir"),
                                         IsReadOnly = true,
                                     },
                                 },
@@ -393,12 +393,12 @@ namespace SoRieng.Desktop.Views
                             new CheckBox
                             {
                                 Content = "Tự sao lưu mỗi ngày (khi mở / khoá / thoát app), giữ 15 bản gần nhất",
-                                [!CheckBox.IsCheckedProperty] = new Binding("AutoBackupEnabled"),
+                                [!CheckBox.IsCheckedProperty] = new Binding("AutoBackup"),
                             },
                             new TextBlock
                             {
                                 Classes = { "muted" },
-                                [!TextBlock.TextProperty] = new Binding("BackupStatus"),
+                                [!TextBlock.TextProperty] = new Binding("LastBackup"),
                             },
                             new StackPanel
                             {
@@ -407,7 +407,7 @@ namespace SoRieng.Desktop.Views
                                 Children =
                                 {
                                     CommandButton("Sao lưu ngay", "BackupNowCommand", "primary"),
-                                    CommandButton("Sao lưu ra file…", "BackupToFileCommand"),
+                                    CommandButton("Sao lưu ra file…", "BackupAsCommand"),
                                 },
                             },
                             new TextBlock
@@ -473,18 +473,18 @@ namespace SoRieng.Desktop.Views
                                 Children =
                                 {
                                     CommandButton("Chọn file CSV để nhập…", "ImportCsvCommand", "primary", new Thickness(0, 0, 8, 8)),
-                                    CommandButton("File mẫu sản phẩm", "SaveProductTemplateCommand", margin: new Thickness(0, 0, 8, 8)),
-                                    CommandButton("File mẫu phiếu", "SaveVoucherTemplateCommand", margin: new Thickness(0, 0, 8, 8)),
-                                    CommandButton("File mẫu chi phí", "SaveExpenseTemplateCommand", margin: new Thickness(0, 0, 8, 8)),
+                                    CommandButton("File mẫu sản phẩm", "TemplateProductsCommand", margin: new Thickness(0, 0, 8, 8)),
+                                    CommandButton("File mẫu phiếu", "TemplateVouchersCommand", margin: new Thickness(0, 0, 8, 8)),
+                                    CommandButton("File mẫu chi phí", "TemplateExpensesCommand", margin: new Thickness(0, 0, 8, 8)),
                                 },
                             },
                             new Border
                             {
                                 Classes = { "card" },
-                                [!IsVisibleProperty] = new Binding("CsvResult") { Converter = StringConverters.IsNotNullOrEmpty },
+                                [!IsVisibleProperty] = new Binding("ImportResult") { Converter = StringConverters.IsNotNullOrEmpty },
                                 Child = new SelectableTextBlock
                                 {
-                                    [!SelectableTextBlock.TextProperty] = new Binding("CsvResult"),
+                                    [!SelectableTextBlock.TextProperty] = new Binding("ImportResult"),
                                     TextWrapping = TextWrapping.Wrap,
                                 },
                             },
@@ -513,11 +513,11 @@ namespace SoRieng.Desktop.Views
                     {
                         Muted("Quên mật khẩu thì KHÔNG lấy lại được dữ liệu (kể cả người bán). Hãy ghi lại ở nơi an toàn.", wrap: true),
                         Label("Mật khẩu hiện tại"),
-                        BoundTextBox("CurrentPassword", password: true),
+                        BoundTextBox("OldPassword", password: true),
                         Label("Mật khẩu mới (tối thiểu 4 ký tự)"),
                         BoundTextBox("NewPassword", password: true),
                         Label("Nhập lại mật khẩu mới"),
-                        BoundTextBox("ConfirmPassword", password: true),
+                        BoundTextBox("NewPassword2", password: true),
                         CommandButton("Đổi mật khẩu", "ChangePasswordCommand", "primary", new Thickness(0, 6, 0, 0)),
                     },
                 },
@@ -527,9 +527,9 @@ namespace SoRieng.Desktop.Views
         private TabItem BuildAboutTab()
         {
             // The visibility binding is set after creation because CommandButton has no parameter
-            // for it. The button stays hidden unless HasGuideVideo is true.
-            var guideButton = CommandButton("Xem video hướng dẫn", "OpenGuideVideoCommand");
-            guideButton[!IsVisibleProperty] = new Binding("HasGuideVideo");
+            // for it. The button stays hidden unless HasYoutube is true.
+            var guideButton = CommandButton("Xem video hướng dẫn", "OpenYoutubeCommand");
+            guideButton[!IsVisibleProperty] = new Binding("HasYoutube");
 
             return new TabItem
             {
@@ -554,7 +554,7 @@ namespace SoRieng.Desktop.Views
                         new TextBlock
                         {
                             Classes = { "h2" },
-                            [!TextBlock.TextProperty] = new Binding("AppTitle"),
+                            [!TextBlock.TextProperty] = new Binding("VersionText"),
                         },
                         new TextBlock
                         {
@@ -571,7 +571,7 @@ namespace SoRieng.Desktop.Views
                             {
                                 new TextBlock
                                 {
-                                    // DataFolder is shown in a SelectableTextBlock so the path can
+                                    // DataDirText is shown in a SelectableTextBlock so the path can
                                     // be copied, and the Mở button opens it.
                                     Classes = { "muted" },
                                     Text = "Thư mục dữ liệu:",
@@ -579,10 +579,10 @@ namespace SoRieng.Desktop.Views
                                 },
                                 new SelectableTextBlock
                                 {
-                                    [!SelectableTextBlock.TextProperty] = new Binding("DataFolder"),
+                                    [!SelectableTextBlock.TextProperty] = new Binding("DataDirText"),
                                     VerticalAlignment = VerticalAlignment.Center,
                                 },
-                                CommandButton("Mở", "OpenDataFolderCommand"),
+                                CommandButton("Mở", "OpenDataDirCommand"),
                             },
                         },
                         new StackPanel
