@@ -681,5 +681,8 @@ namespace SoRieng.Desktop.Views
 
         private static Bitmap LoadAsset(string fileName) =>
             new Bitmap(AssetLoader.Open(new Uri("avares://SoRieng/Assets/" + fileName)));
+
+        private static Control BuildBankItem(SoRieng.Core.IO.VietQr.Bank bank) =>
+            new TextBlock { Text = bank.Name };
     }
 }
