@@ -1,5 +1,12 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using SoRieng.Core;
 using SoRieng.Core.Platform;
+using Xunit;
+
+// The desktop keeps the open session in the static AppState, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SoRieng.Tests;
 
@@ -21,4 +28,16 @@ public sealed class TestPlatform : IPlatform, IDisposable
         s.CreatePassword(password);
         return s;
     }
+}
+
+public static class Dialogs
+{
+    /// <summary>Clicks the button with this text in the one dialog open over <paramref name="owner"/>.</summary>
+    public static void Click(Window owner, string button) =>
+        Assert.Single(owner.OwnedWindows).GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == button)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>The texts shown in the one dialog open over <paramref name="owner"/>.</summary>
+    public static string Text(Window owner) =>
+        string.Join("\n", Assert.Single(owner.OwnedWindows).GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
 }
