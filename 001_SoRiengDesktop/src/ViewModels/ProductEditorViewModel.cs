@@ -96,7 +96,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModel
     /// <summary>
     /// Only clears the form; the stored path changes when Save runs.
     /// </summary>
-    [RelayCommand] private void RemoveImage() { ImagePath = null; Image = null; }
+    [RelayCommand] private void RemoveImage() { ImagePath = ""; Image = null; }
 
     [RelayCommand]
     private async Task Save()
