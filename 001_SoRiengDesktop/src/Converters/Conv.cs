@@ -1,4 +1,5 @@
 using System.Globalization;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 using SoRieng.Core.Data;
@@ -12,7 +13,14 @@ public static class Conv
     // Bound numbers arrive boxed as int or long; null counts as 0.
     private static long L(object? v) => v is null ? 0 : System.Convert.ToInt64(v, CultureInfo.InvariantCulture);
 
-    private static IValueConverter Of(Func<object?, object?> f) => new FuncValueConverter<object?, object?>(f);
+    private static IValueConverter Of(Func<object?, object?> f) => new OneWay(f);
+
+    /// <summary>Chỉ hiển thị: cột lưới mặc định ràng buộc hai chiều, ghi ngược lại thì bỏ qua.</summary>
+    private sealed class OneWay(Func<object?, object?> f) : IValueConverter
+    {
+        public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => f(value);
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => BindingOperations.DoNothing;
+    }
 
     public static readonly IValueConverter Money = Of(v => Fmt.Money(L(v)));
     public static readonly IValueConverter MoneyZeroBlank = Of(v => L(v) == 0 ? "" : Fmt.Money(L(v)));
