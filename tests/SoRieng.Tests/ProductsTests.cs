@@ -1,0 +1,113 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using SoRieng.Core.Data;
+using SoRieng.Desktop.Services;
+using SoRieng.Desktop.ViewModels;
+using Xunit;
+
+namespace SoRieng.Tests;
+
+public class ProductsTests
+{
+    private static Window Owner()
+    {
+        var window = new Window();
+        window.Show();
+        Ui.Owner = window;
+        return window;
+    }
+
+    /// <summary>Answers the one dialog a running command shows with this button and returns its text.</summary>
+    private static string Answer(Window window, string button)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var text = Dialogs.Text(window);
+        Dialogs.Click(window, button);
+        Dispatcher.UIThread.RunJobs();
+        return text;
+    }
+
+    [AvaloniaFact]
+    public async Task EditorSavesNewProductAndRefusesEmptyOrUsedModel()
+    {
+        using var m = new TestPlatform();
+        using var session = m.OpenSession();
+        AppState.Session = session;
+        var window = Owner();
+
+        var ed = new ProductEditorViewModel(null);
+        var save = ed.SaveCommand.ExecuteAsync(null);
+        Assert.Contains("Model không được trống", Answer(window, "OK"));
+        await save;
+
+        ed.Model = "FX3U-32MT";
+        ed.Category = "PLC";
+        ed.WarrantyMonths = "12";
+        ed.MinStock = "2";
+        ed.SalePrice = "3.200.000";
+        ed.TrackSerial = true;
+        object? closed = null;
+        ed.CloseRequested = r => closed = r;
+        await ed.SaveCommand.ExecuteAsync(null);
+        var row = session.Repo!.ProductRow(Assert.IsType<long>(closed))!;
+        Assert.Equal(("DD00001", "PLC", 12, 2, 3_200_000L, true),
+            (row.P.Sku, row.CategoryName, row.P.WarrantyMonths, row.P.MinStock, row.P.SalePrice, row.P.TrackSerial));
+
+        var again = new ProductEditorViewModel(null) { Model = "fx3u-32mt" };
+        save = again.SaveCommand.ExecuteAsync(null);
+        Assert.Contains("đã có (mã DD00001)", Answer(window, "OK"));
+        await save;
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task RemovedPictureIsSavedAsNone()
+    {
+        using var m = new TestPlatform();
+        using var session = m.OpenSession();
+        AppState.Session = session;
+        var id = session.Repo!.SaveProduct(new Product { Model = "E3Z", ImagePath = "images/a.png" });
+
+        var ed = new ProductEditorViewModel(id);
+        ed.RemoveImageCommand.Execute(null);
+        await ed.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("", session.Repo.ProductById(id)!.ImagePath);
+    }
+
+    [AvaloniaFact]
+    public async Task DeleteRemovesUnusedProductAndHidesUsedOneUntilRestored()
+    {
+        using var m = new TestPlatform();
+        using var session = m.OpenSession();
+        AppState.Session = session;
+        var repo = session.Repo!;
+        repo.SaveProduct(new Product { Model = "UNUSED" });
+        var used = repo.SaveProduct(new Product { Model = "USED" });
+        repo.SaveVoucher(new VoucherInput { Type = "IN", Date = Clock.Now, Lines = [new LineInput(used, 1, 100_000)] });
+        var window = Owner();
+        var vm = new ProductsViewModel();
+        vm.Reload();
+
+        vm.Selected = vm.Rows.Single(r => r.P.Model == "UNUSED");
+        var delete = vm.DeleteCommand.ExecuteAsync(null);
+        Answer(window, "Xoá");
+        await delete;
+        Assert.Null(repo.ProductByModel("UNUSED"));
+
+        vm.Selected = vm.Rows.Single(r => r.P.Model == "USED");
+        delete = vm.DeleteCommand.ExecuteAsync(null);
+        Answer(window, "Xoá");
+        Assert.Contains("đã có phiếu nên chỉ được ẩn", Answer(window, "OK"));
+        await delete;
+        vm.Reload();
+        Assert.Empty(vm.Rows);
+
+        vm.Filter = "Đã ẩn";
+        vm.Selected = Assert.Single(vm.Rows);
+        Assert.True(vm.SelectedArchived);
+        await vm.RestoreCommand.ExecuteAsync(null);
+        Assert.False(repo.ProductById(used)!.Archived);
+        window.Close();
+    }
+}
