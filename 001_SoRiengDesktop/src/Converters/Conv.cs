@@ -1,4 +1,5 @@
 using System.Globalization;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 using SoRieng.Core.Data;
@@ -12,7 +13,8 @@ public static class Conv
     // Bound numbers arrive boxed as int or long; null counts as 0.
     private static long L(object? v) => v is null ? 0 : System.Convert.ToInt64(v, CultureInfo.InvariantCulture);
 
-    private static IValueConverter Of(Func<object?, object?> f) => new FuncValueConverter<object?, object?>(f);
+    // One way only: grid cells and Runs bind two-way, and a write-back must leave the row as it is.
+    private static IValueConverter Of(Func<object?, object?> f) => new FuncValueConverter<object?, object?>(f, _ => BindingOperations.DoNothing);
 
     public static readonly IValueConverter Money = Of(v => Fmt.Money(L(v)));
     public static readonly IValueConverter MoneyZeroBlank = Of(v => L(v) == 0 ? "" : Fmt.Money(L(v)));
