@@ -152,7 +152,7 @@ public sealed class Db : IDisposable
           countedQty INTEGER NOT NULL DEFAULT 0);
         CREATE TABLE IF NOT EXISTS setting (`key` TEXT PRIMARY KEY, value TEXT NOT NULL DEFAULT '');
         INSERT INTO expense_category (name, sortOrder, system)
-          SELECT * FROM (SELECT 'Hao hụt kiểm kê', 0, 1 UNION ALL SELECT 'Hàng mẫu, test', 10, 0 UNION ALL SELECT 'Khác', 99, 0)
+          SELECT * FROM (SELECT 'Hàng mẫu, test', 10, 0 UNION ALL SELECT 'Khác', 90, 0 UNION ALL SELECT 'Hao hụt kiểm kê', 100, 1)
           WHERE NOT EXISTS (SELECT 1 FROM expense_category);
         """;
 }
