@@ -110,4 +110,31 @@ public class ProductsTests
         Assert.False(repo.ProductById(used)!.Archived);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task LabelPdfHasOnePagePerCopyAndPerSerialInStock()
+    {
+        using var m = new TestPlatform();
+        using var session = m.OpenSession();
+        AppState.Session = session;
+        var repo = session.Repo!;
+        var id = repo.SaveProduct(new Product { Model = "FX3U-32MT", TrackSerial = true });
+        repo.SaveVoucher(new VoucherInput { Type = "IN", Date = Clock.Now, Lines = [new LineInput(id, 2, 100_000, ["SN1", "SN2"])] });
+        var window = new Window();
+        Picks.Install(window);
+        window.Show();
+        Ui.Owner = window;
+
+        var vm = new LabelPrintViewModel(repo.ProductById(id)!) { Copies = "3", WithSerials = true, WidthMm = "10" };
+        var print = vm.PrintCommand.ExecuteAsync(null);
+        Assert.Contains("Khổ tem phải từ 20–200 mm", Answer(window, "OK"));
+        await print;
+
+        vm.WidthMm = "50";
+        var pdf = Path.Combine(m.Root, "tem.pdf");
+        Picks.Next.Enqueue(pdf);
+        await vm.PrintCommand.ExecuteAsync(null);
+        Assert.Contains("/Count 5", File.ReadAllText(pdf));
+        window.Close();
+    }
 }
