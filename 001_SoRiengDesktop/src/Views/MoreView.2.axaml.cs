@@ -221,7 +221,7 @@ namespace SoRieng.Desktop.Views
                                 [!TextBlock.TextProperty] = new Binding("PriceText"),
                                 FontWeight = FontWeight.Bold,
                                 FontSize = 18,
-                                [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Brand"),
+                                [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("AccentBrush"),
                             },
                             new TextBlock
                             {
