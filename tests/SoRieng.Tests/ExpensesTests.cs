@@ -18,14 +18,14 @@ public class ExpensesTests
         var r = s.Repo!;
         r.SavePartner(new Partner { Name = "Điện lực" });
         r.SaveProject(new Project { Name = "Xưởng gỗ A Nam" });
-        var owner = Boxes.Owner();
+        var owner = Dialogs.Owner();
 
         var ed = new ExpenseEditorViewModel(new Expense { Date = Clock.Now });
         ed.Category = ed.Categories.Single(c => c.Name == "Khác");
         ed.Partner = ed.Partners[1];
         ed.Project = ed.Projects[1];
         var saving = ed.SaveCommand.ExecuteAsync(null);
-        Assert.Equal("Số tiền phải > 0", Boxes.Read(owner));
+        Assert.Equal("Số tiền phải > 0", Dialogs.Read(owner));
         await saving;
         ed.AmountText = "450.000";
         await ed.SaveCommand.ExecuteAsync(null);
@@ -47,14 +47,14 @@ public class ExpensesTests
         using var s = AppState.Session = m.OpenSession();
         var r = s.Repo!;
         r.SaveExpense(new Expense { Date = Clock.Now, Amount = 1_000, CategoryId = r.ExpenseCategoryId("Khác") });
-        var owner = Boxes.Owner();
+        var owner = Dialogs.Owner();
         var vm = new ExpenseCategoriesViewModel();
 
         async Task<string> Refused(Func<Task> act, bool confirm = false)
         {
             var t = act();
-            if (confirm) Boxes.Click(owner, "Xoá");
-            var text = Boxes.Read(owner);
+            if (confirm) Dialogs.Click(owner, "Xoá");
+            var text = Dialogs.Read(owner);
             await t;
             return text;
         }
@@ -76,7 +76,7 @@ public class ExpensesTests
         await vm.RenameCommand.ExecuteAsync(null);
         vm.Selected = vm.Items.Single(c => c.Name == "Điện, nước");
         var deleting = vm.DeleteCommand.ExecuteAsync(null);
-        Boxes.Click(owner, "Xoá");
+        Dialogs.Click(owner, "Xoá");
         await deleting;
         Assert.DoesNotContain(r.ExpenseCategories(), c => c.Name.StartsWith("Điện"));
         owner.Close();

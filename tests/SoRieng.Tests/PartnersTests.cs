@@ -12,30 +12,6 @@ using Xunit;
 
 namespace SoRieng.Tests;
 
-/// <summary>Ui's message boxes open over Ui.Owner; these read and answer them.</summary>
-static class Boxes
-{
-    public static Window Owner()
-    {
-        var w = new Window();
-        w.Show();
-        return Ui.Owner = w;
-    }
-
-    /// <summary>The text of the newest box open over the owner; closes it.</summary>
-    public static string Read(Window owner)
-    {
-        var box = owner.OwnedWindows[^1];
-        var text = box.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
-        box.Close();
-        return text;
-    }
-
-    public static void Click(Window owner, string button) =>
-        owner.OwnedWindows[^1].GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == button)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-}
-
 [Collection("AppState")]
 public class PartnersTests
 {
@@ -44,11 +20,11 @@ public class PartnersTests
     {
         using var m = new TestPlatform();
         using var s = AppState.Session = m.OpenSession();
-        var owner = Boxes.Owner();
+        var owner = Dialogs.Owner();
 
         var add = new PartnerEditorViewModel(new Partner { IsCustomer = true });
         var saving = add.SaveCommand.ExecuteAsync(null);
-        Assert.Equal("Tên đối tác không được trống", Boxes.Read(owner));
+        Assert.Equal("Tên đối tác không được trống", Dialogs.Read(owner));
         await saving;
         Assert.Empty(s.Repo!.Partners());
 
@@ -75,19 +51,19 @@ public class PartnersTests
         var pid = r.SaveProduct(new Product { Model = "PLC" });
         r.SaveVoucher(new VoucherInput { Type = "IN", Date = Clock.Now, PartnerName = "Cty ABC", Lines = [new LineInput(pid, 1, 100_000)] });
         r.SavePartner(new Partner { Name = "Chị Lan" });
-        var owner = Boxes.Owner();
+        var owner = Dialogs.Owner();
         var vm = new PartnersViewModel();
         vm.Reload();
 
         vm.Selected = vm.Rows.Single(x => x.Partner.Name == "Cty ABC");
         var deleting = vm.DeleteCommand.ExecuteAsync(null);
-        Boxes.Click(owner, "Xoá");
-        Assert.Equal("Đối tác đã có phiếu/thanh toán, không xoá được", Boxes.Read(owner));
+        Dialogs.Click(owner, "Xoá");
+        Assert.Equal("Đối tác đã có phiếu/thanh toán, không xoá được", Dialogs.Read(owner));
         await deleting;
 
         vm.Selected = vm.Rows.Single(x => x.Partner.Name == "Chị Lan");
         deleting = vm.DeleteCommand.ExecuteAsync(null);
-        Boxes.Click(owner, "Xoá");
+        Dialogs.Click(owner, "Xoá");
         await deleting;
         Assert.Equal(["Cty ABC"], r.Partners().Select(x => x.Name));
         owner.Close();
@@ -102,7 +78,7 @@ public class PartnersTests
         var pid = r.SaveProduct(new Product { Model = "PLC" });
         r.SaveVoucher(new VoucherInput { Type = "IN", Date = Clock.Now, PartnerName = "Cty ABC", Lines = [new LineInput(pid, 2, 100_000)] });
         r.SaveVoucher(new VoucherInput { Type = "OUT", Date = Clock.Now, PartnerName = "Anh Nam", Lines = [new LineInput(pid, 1, 300_000)], PaidNow = 100_000 });
-        var owner = Boxes.Owner();
+        var owner = Dialogs.Owner();
         var vm = new PartnersViewModel();
         vm.Reload();
         owner.Content = new PartnersView { DataContext = vm };
@@ -122,7 +98,7 @@ public class PartnersTests
 
         pay.AmountText = "0";
         var saving = pay.SaveCommand.ExecuteAsync(null);
-        Assert.Equal("Số tiền phải > 0", Boxes.Read(owner));
+        Assert.Equal("Số tiền phải > 0", Dialogs.Read(owner));
         await saving;
         pay.AmountText = "200.000";
         pay.Method = "Chuyển khoản";

@@ -12,9 +12,7 @@ public class ProductsTests
 {
     private static Window Owner()
     {
-        var window = new Window();
-        window.Show();
-        Ui.Owner = window;
+        var window = Dialogs.Owner();
         return window;
     }
 

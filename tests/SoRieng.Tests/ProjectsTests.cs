@@ -16,9 +16,7 @@ public class ProjectsTests
         using var session = m.OpenSession();
         AppState.Session = session;
         var nam = session.Repo!.SavePartner(new Partner { Name = "Anh Nam" });
-        var window = new Window();
-        window.Show();
-        Ui.Owner = window;
+        var window = Dialogs.Owner();
 
         var ed = new ProjectEditorViewModel(new Project());
         var save = ed.SaveCommand.ExecuteAsync(null);

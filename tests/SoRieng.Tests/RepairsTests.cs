@@ -20,9 +20,7 @@ public class RepairsTests
         var sold = Clock.FromLocal(DateTime.Now.AddMonths(-2));
         repo.SaveVoucher(new VoucherInput { Type = "IN", Date = sold - 86_400_000, Lines = [new LineInput(pid, 1, 100_000, ["SN-A1"])] });
         repo.SaveVoucher(new VoucherInput { Type = "OUT", Date = sold, PartnerName = "Anh Nam", Lines = [new LineInput(pid, 1, 150_000, ["SN-A1"])] });
-        var window = new Window();
-        window.Show();
-        Ui.Owner = window;
+        var window = Dialogs.Owner();
 
         var ed = new RepairEditorViewModel(new Repair(), null);
         var save = ed.SaveCommand.ExecuteAsync(null);

@@ -18,9 +18,7 @@ public class StocktakeTests
         var repo = session.Repo!;
         var pid = repo.SaveProduct(new Product { Model = "FX3U-32MT" });
         repo.SaveVoucher(new VoucherInput { Type = "IN", Date = Clock.Now, Lines = [new LineInput(pid, 10, 100_000)] });
-        var window = new Window();
-        window.Show();
-        Ui.Owner = window;
+        var window = Dialogs.Owner();
         var shell = new ShellViewModel(session);
         var vm = shell.Pages.OfType<StocktakeViewModel>().Single();
         shell.SelectedPage = vm;

@@ -32,6 +32,23 @@ public sealed class TestPlatform : IPlatform, IDisposable
 
 public static class Dialogs
 {
+    /// <summary>A shown window that dialogs open over, as the main window does.</summary>
+    public static Window Owner()
+    {
+        var w = new Window();
+        w.Show();
+        return SoRieng.Desktop.Services.Ui.Owner = w;
+    }
+
+    /// <summary>The text of the newest box open over the owner; closes it.</summary>
+    public static string Read(Window owner)
+    {
+        var box = owner.OwnedWindows[^1];
+        var text = box.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
+        box.Close();
+        return text;
+    }
+
     /// <summary>Clicks the button with this text in the one dialog open over <paramref name="owner"/>.</summary>
     public static void Click(Window owner, string button) =>
         Assert.Single(owner.OwnedWindows).GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == button)
