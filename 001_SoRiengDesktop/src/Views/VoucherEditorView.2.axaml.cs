@@ -22,7 +22,7 @@ public partial class VoucherEditorView : UserControl
             {
                 new TextBlock
                 {
-                    // Each row binds to its own Product. Code and model take "Muted" as a dynamic
+                    // Each row binds to its own Product. Code and model take "MutedTextBrush" as a dynamic
                     // resource, so they follow theme changes.
                     [!TextBlock.TextProperty] = new Binding(nameof(Product.Name)),
                     FontWeight = FontWeight.SemiBold,
@@ -30,12 +30,12 @@ public partial class VoucherEditorView : UserControl
                 new TextBlock
                 {
                     [!TextBlock.TextProperty] = new Binding(nameof(Product.Sku)),
-                    [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Muted"),
+                    [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("MutedTextBrush"),
                 },
                 new TextBlock
                 {
                     [!TextBlock.TextProperty] = new Binding(nameof(Product.Model)),
-                    [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Muted"),
+                    [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("MutedTextBrush"),
                     FontSize = 12,
                 },
             },

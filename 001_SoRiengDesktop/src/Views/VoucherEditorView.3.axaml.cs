@@ -18,9 +18,9 @@ public partial class VoucherEditorView : UserControl
             BorderThickness = new Thickness(0, 0, 0, 1),
             Padding = new Thickness(4, 6, 4, 6),
         };
-        // The border brush follows the "Line" resource, so it updates with the theme. The lookup
+        // The border brush follows the "LineBrush" resource, so it updates with the theme. The lookup
         // resolves only once the border is in a tree.
-        border.Bind(Border.BorderBrushProperty, border.GetResourceObservable("Line"));
+        border.Bind(Border.BorderBrushProperty, border.GetResourceObservable("LineBrush"));
 
         // The five fixed columns plus five 8-pixel gaps use 656 pixels. The name column gets
         // whatever remains.

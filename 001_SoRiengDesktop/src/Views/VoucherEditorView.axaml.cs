@@ -216,7 +216,7 @@ public partial class VoucherEditorView : UserControl
                             new TextBlock
                             {
                                 [!TextBlock.TextProperty] = new Binding("ShortWarning"),
-                                [!TextBlock.ForegroundProperty] = this.GetResourceObservable("Warn").ToBinding(),
+                                [!TextBlock.ForegroundProperty] = this.GetResourceObservable("WarningBrush").ToBinding(),
                                 TextWrapping = TextWrapping.Wrap,
                                 [!Visual.IsVisibleProperty] = new Binding("ShortWarning")
                                 {
@@ -409,7 +409,7 @@ public partial class VoucherEditorView : UserControl
                                         [!TextBlock.TextProperty] = new Binding("NetText"),
                                         FontWeight = FontWeight.Bold,
                                         FontSize = 18,
-                                        [!TextBlock.ForegroundProperty] = this.GetResourceObservable("Brand").ToBinding()
+                                        [!TextBlock.ForegroundProperty] = this.GetResourceObservable("AccentBrush").ToBinding()
                                     },
                                     new TextBlock
                                     {
@@ -423,7 +423,7 @@ public partial class VoucherEditorView : UserControl
                                         [Grid.RowProperty] = 2,
                                         [Grid.ColumnProperty] = 1,
                                         [!TextBlock.TextProperty] = new Binding("ProfitText"),
-                                        [!TextBlock.ForegroundProperty] = this.GetResourceObservable("Good").ToBinding(),
+                                        [!TextBlock.ForegroundProperty] = this.GetResourceObservable("SuccessBrush").ToBinding(),
                                         [!Visual.IsVisibleProperty] = new Binding("ShowProfit")
                                     }
                                 }
@@ -434,7 +434,7 @@ public partial class VoucherEditorView : UserControl
                 new TextBlock
                 {
                     [!TextBlock.TextProperty] = new Binding("Error"),
-                    [!TextBlock.ForegroundProperty] = this.GetResourceObservable("Brand").ToBinding()
+                    [!TextBlock.ForegroundProperty] = this.GetResourceObservable("AccentBrush").ToBinding()
                 },
                 new DockPanel
                 {
