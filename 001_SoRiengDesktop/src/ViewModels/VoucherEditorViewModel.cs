@@ -90,7 +90,7 @@ public sealed partial class VoucherEditorViewModel : DialogViewModel
         _partnerPhone = input.PartnerPhone;
         _project = Projects.FirstOrDefault(p => p.Id == input.ProjectId) ?? Projects[0];
         // A USE voucher without a reason defaults to "Hàng mẫu, test" if that category exists.
-        _reason = Reasons.FirstOrDefault(p => p.Id == input.ReasonId)
+        _reason = Reasons.FirstOrDefault(p => p.Id != null && p.Id == input.ReasonId)
                   ?? (Type == "USE" ? Reasons.FirstOrDefault(r => r.Name == "Hàng mẫu, test") : null)
                   ?? Reasons[0];
         // A zero amount shows as an empty box rather than "0".
