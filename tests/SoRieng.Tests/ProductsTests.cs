@@ -10,33 +10,17 @@ namespace SoRieng.Tests;
 
 public class ProductsTests
 {
-    private static Window Owner()
-    {
-        var window = Dialogs.Owner();
-        return window;
-    }
-
-    /// <summary>Answers the one dialog a running command shows with this button and returns its text.</summary>
-    private static string Answer(Window window, string button)
-    {
-        Dispatcher.UIThread.RunJobs();
-        var text = Dialogs.Text(window);
-        Dialogs.Click(window, button);
-        Dispatcher.UIThread.RunJobs();
-        return text;
-    }
-
     [AvaloniaFact]
     public async Task EditorSavesNewProductAndRefusesEmptyOrUsedModel()
     {
         using var m = new TestPlatform();
         using var session = m.OpenSession();
         AppState.Session = session;
-        var window = Owner();
+        var window = Dialogs.Owner();
 
         var ed = new ProductEditorViewModel(null);
         var save = ed.SaveCommand.ExecuteAsync(null);
-        Assert.Contains("Model không được trống", Answer(window, "OK"));
+        Assert.Contains("Model không được trống", Dialogs.Answer(window, "OK"));
         await save;
 
         ed.Model = "FX3U-32MT";
@@ -54,7 +38,7 @@ public class ProductsTests
 
         var again = new ProductEditorViewModel(null) { Model = "fx3u-32mt" };
         save = again.SaveCommand.ExecuteAsync(null);
-        Assert.Contains("đã có (mã DD00001)", Answer(window, "OK"));
+        Assert.Contains("đã có (mã DD00001)", Dialogs.Answer(window, "OK"));
         await save;
         window.Close();
     }
@@ -83,20 +67,20 @@ public class ProductsTests
         repo.SaveProduct(new Product { Model = "UNUSED" });
         var used = repo.SaveProduct(new Product { Model = "USED" });
         repo.SaveVoucher(new VoucherInput { Type = "IN", Date = Clock.Now, Lines = [new LineInput(used, 1, 100_000)] });
-        var window = Owner();
+        var window = Dialogs.Owner();
         var vm = new ProductsViewModel();
         vm.Reload();
 
         vm.Selected = vm.Rows.Single(r => r.P.Model == "UNUSED");
         var delete = vm.DeleteCommand.ExecuteAsync(null);
-        Answer(window, "Xoá");
+        Dialogs.Answer(window, "Xoá");
         await delete;
         Assert.Null(repo.ProductByModel("UNUSED"));
 
         vm.Selected = vm.Rows.Single(r => r.P.Model == "USED");
         delete = vm.DeleteCommand.ExecuteAsync(null);
-        Answer(window, "Xoá");
-        Assert.Contains("đã có phiếu nên chỉ được ẩn", Answer(window, "OK"));
+        Dialogs.Answer(window, "Xoá");
+        Assert.Contains("đã có phiếu nên chỉ được ẩn", Dialogs.Answer(window, "OK"));
         await delete;
         vm.Reload();
         Assert.Empty(vm.Rows);
@@ -125,7 +109,7 @@ public class ProductsTests
 
         var vm = new LabelPrintViewModel(repo.ProductById(id)!) { Copies = "3", WithSerials = true, WidthMm = "10" };
         var print = vm.PrintCommand.ExecuteAsync(null);
-        Assert.Contains("Khổ tem phải từ 20–200 mm", Answer(window, "OK"));
+        Assert.Contains("Khổ tem phải từ 20–200 mm", Dialogs.Answer(window, "OK"));
         await print;
 
         vm.WidthMm = "50";

@@ -54,6 +54,16 @@ public static class Dialogs
         Assert.Single(owner.OwnedWindows).GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == button)
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+    /// <summary>Answers the one dialog a running command shows with this button and returns its text.</summary>
+    public static string Answer(Window owner, string button)
+    {
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var text = Text(owner);
+        Click(owner, button);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        return text;
+    }
+
     /// <summary>The texts shown in the one dialog open over <paramref name="owner"/>.</summary>
     public static string Text(Window owner) =>
         string.Join("\n", Assert.Single(owner.OwnedWindows).GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
