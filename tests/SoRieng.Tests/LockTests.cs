@@ -52,6 +52,12 @@ public class LockTests
         var shell = Assert.IsType<ShellViewModel>(main.Content);
         Assert.Equal("Tổng quan", shell.SelectedPage.Title);
         Assert.StartsWith("Bản dùng thử: còn 60 ngày", shell.LicenseText);
+        // Leaving Cài đặt, whose shop tab is shown first, puts the next page in at once.
+        shell.SelectedPage = shell.More;
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        shell.SelectedPage = shell.Pages[1];
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Single(window.GetLogicalDescendants().OfType<ProductsView>());
         AppState.BackupDir = Path.Combine(m.Root, "backups");
 
         shell.LockCommand.Execute(null);

@@ -683,6 +683,6 @@ namespace SoRieng.Desktop.Views
             new Bitmap(AssetLoader.Open(new Uri("avares://SoRieng/Assets/" + fileName)));
 
         private static Control BuildBankItem(SoRieng.Core.IO.VietQr.Bank bank) =>
-            new TextBlock { Text = bank.Name };
+            new TextBlock { Text = bank?.Name };
     }
 }
