@@ -102,7 +102,8 @@ public class VoucherEditorTests
         Assert.True(quote.IsQuote);
         var toSale = quote.ToSaleCommand.ExecuteAsync(null);
         var sale = Dialog(window);
-        Assert.Equal(("OUT", "Chị Lan", 160_000L), (sale.Type, sale.PartnerName, Assert.Single(sale.Lines).Price));
+        // Paid in full follows the derived lines before any of them is touched.
+        Assert.Equal(("OUT", "Chị Lan", 160_000L, "160.000"), (sale.Type, sale.PartnerName, Assert.Single(sale.Lines).Price, sale.PaidNowText));
         sale.Lines[0].SerialsText = "SN1";
         await sale.SaveCommand.ExecuteAsync(null);
         await toSale;
@@ -127,6 +128,7 @@ public class VoucherEditorTests
         Dispatcher.UIThread.RunJobs();
         var pay = Assert.IsType<PaymentViewModel>(window.OwnedWindows[^1].Content);
         Assert.Equal("100.000", pay.AmountText);
+        Assert.Contains("Còn lại 100.000 ₫", window.OwnedWindows[^1].GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
         pay.AmountText = "60.000";
         pay.Method = "Chuyển khoản";
         await pay.SaveCommand.ExecuteAsync(null);

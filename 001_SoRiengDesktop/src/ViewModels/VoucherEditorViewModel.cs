@@ -105,8 +105,9 @@ public sealed partial class VoucherEditorViewModel : DialogViewModel
             if (p != null) AddLine(p, l.Qty, l.UnitPrice, l.SerialList, l.Note);
         }
         // Subscribed only after the loaded lines are added, so loading does not recalculate once
-        // per line.
+        // per line; one Recalc then computes the loaded figures.
         Lines.CollectionChanged += (_, _) => Recalc();
+        Recalc();
         LoadPayments();
     }
 
