@@ -95,6 +95,7 @@ public class PartnersTests
         var paying = vm.PayCommand.ExecuteAsync(null);
         var pay = Assert.IsType<PaymentViewModel>(Assert.Single(owner.OwnedWindows).Content);
         Assert.Equal("200.000", pay.AmountText);
+        Assert.Contains("Đang nợ mình 200.000 ₫", Dialogs.Text(owner));
 
         pay.AmountText = "0";
         var saving = pay.SaveCommand.ExecuteAsync(null);
