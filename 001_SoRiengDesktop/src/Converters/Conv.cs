@@ -30,11 +30,11 @@ public static class Conv
     public static readonly IValueConverter YesBlank = Of(v => v is true ? "Có" : "");
     public static readonly IValueConverter BoldIf = Of(v => v is true ? FontWeight.Bold : FontWeight.Normal);
 
-    /// <summary>Công nợ đối tác: dương = đối tác nợ mình, âm = mình nợ.</summary>
+    /// <summary>Công nợ đối tác, ngắn cho vừa cột: dương = phải thu (đối tác nợ mình), âm = phải trả (mình nợ).</summary>
     public static readonly IValueConverter Balance = Of(v => L(v) switch
     {
-        > 0 => "Đang nợ mình " + Fmt.Money(L(v)),
-        < 0 => "Mình đang nợ " + Fmt.Money(-L(v)),
+        > 0 => "Thu " + Fmt.Money(L(v)),
+        < 0 => "Trả " + Fmt.Money(-L(v)),
         _ => "",
     });
 
