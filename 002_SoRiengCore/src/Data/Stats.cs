@@ -86,8 +86,14 @@ public static class Stats
         && (f.CategoryId is null || l.CategoryId == f.CategoryId)
         && (f.ProjectId is null || l.ProjectId == f.ProjectId));
 
+    private static IEnumerable<Expense> ExpensesIn(IEnumerable<Expense> es, StatsFilter f) =>
+        es.Where(e => InRange(f, e.Date) && (f.ProjectId is null || e.ProjectId == f.ProjectId));
+
     private static long Sum(IEnumerable<LineFact> ls, string type, Func<LineFact, long> v) =>
         ls.Where(l => l.Type == type).Sum(v);
+
+    /// <summary>Sold net of what customers brought back.</summary>
+    private static long NetSold(IEnumerable<LineFact> ls, Func<LineFact, long> v) => Sum(ls, "OUT", v) - Sum(ls, "RET_IN", v);
 
     private static long Amount(LineFact l) => l.Qty * l.UnitPrice;
     private static long Cost(LineFact l) => l.Qty * l.CostPrice;
@@ -102,7 +108,7 @@ public static class Stats
             SalesAmount = Sum(ls, "OUT", Amount),
             ReturnAmount = Sum(ls, "RET_IN", Amount),
             // Goods a customer brings back return to stock at the cost they left with.
-            Cogs = Sum(ls, "OUT", Cost) - Sum(ls, "RET_IN", Cost),
+            Cogs = NetSold(ls, Cost),
             UseCost = Sum(ls, "USE", Cost),
             // ADJ lines carry the signed difference at average cost: a surplus is positive.
             AdjNet = Sum(ls, "ADJ", Amount),
@@ -117,8 +123,7 @@ public static class Stats
 
         var vs = data.Vouchers.Where(v => v.Type != "QUOTE" && InRange(f, v.Date)
             && (f.ProjectId is null || v.ProjectId == f.ProjectId)).ToList();
-        var es = data.Expenses.Where(e => InRange(f, e.Date)
-            && (f.ProjectId is null || e.ProjectId == f.ProjectId)).ToList();
+        var es = ExpensesIn(data.Expenses, f).ToList();
         // A repair counts once the device is back with the customer: its charge and cost are then
         // final, and ReturnedDate is when that happened. Repairs are tied to no project.
         var rs = data.Repairs.Where(r => f.ProjectId is null && r.ReturnedDate is { } d && InRange(f, d)).ToList();
@@ -153,9 +158,8 @@ public static class Stats
             .Select(g =>
             {
                 var ls = g.ToList();
-                long revenue = Sum(ls, "OUT", Amount) - Sum(ls, "RET_IN", Amount);
-                return new ProductStat(g.Key, ls[0].Model, ls[0].Name, (int)(Sum(ls, "OUT", l => l.Qty) - Sum(ls, "RET_IN", l => l.Qty)),
-                    revenue, revenue - Sum(ls, "OUT", Cost) + Sum(ls, "RET_IN", Cost));
+                long revenue = NetSold(ls, Amount);
+                return new ProductStat(g.Key, ls[0].Model, ls[0].Name, (int)NetSold(ls, l => l.Qty), revenue, revenue - NetSold(ls, Cost));
             })
             .OrderByDescending(p => p.Revenue).ThenByDescending(p => p.Qty).ToList();
 
@@ -166,17 +170,15 @@ public static class Stats
             .Select(g =>
             {
                 var ls = g.ToList();
-                long outAmount = Sum(ls, "OUT", Amount) - Sum(ls, "RET_IN", Amount);
-                return new GroupStat(g.Key, Sum(ls, "IN", Amount) - Sum(ls, "RET_OUT", Amount), outAmount,
-                    outAmount - Sum(ls, "OUT", Cost) + Sum(ls, "RET_IN", Cost));
+                long outAmount = NetSold(ls, Amount);
+                return new GroupStat(g.Key, Sum(ls, "IN", Amount) - Sum(ls, "RET_OUT", Amount), outAmount, outAmount - NetSold(ls, Cost));
             })
             .OrderByDescending(x => x.OutAmount).ToList();
 
     /// <summary>Expenses per expense category, largest first. Under a product category filter
     /// there are none, as in <see cref="Summarize"/>.</summary>
     public static IReadOnlyList<ExpenseStat> ExpensesByCategory(IReadOnlyList<Expense> expenses, StatsFilter f) =>
-        f.CategoryId is not null ? [] : expenses
-            .Where(e => InRange(f, e.Date) && (f.ProjectId is null || e.ProjectId == f.ProjectId))
+        f.CategoryId is not null ? [] : ExpensesIn(expenses, f)
             .GroupBy(e => e.CategoryId)
             .Select(g => new ExpenseStat(g.Key, g.Sum(e => e.Amount)))
             .OrderByDescending(x => x.Amount).ToList();
