@@ -177,19 +177,24 @@ public sealed class Session : IDisposable
 
         // giữ bản cũ tới khi mọi thứ xong — nếu dở giữa chừng thì trả lại
         var backup = DbPath + ".old";
-        // The current DB is parked as ".old"; the catch moves it back if any later step fails.
+        // The current DB and images are parked as ".old"; the catch moves them back if any later
+        // step fails.
+        var oldImages = ImagesDir + ".old";
+        Backup.TryDelete(oldImages);
         if (File.Exists(DbPath)) File.Move(DbPath, backup, overwrite: true);
         try
         {
             File.Move(plainDb, DbPath);
-            if (Directory.Exists(ImagesDir)) Directory.Delete(ImagesDir, true);
+            if (Directory.Exists(ImagesDir)) Directory.Move(ImagesDir, oldImages);
             if (Directory.Exists(imagesDir)) Directory.Move(imagesDir, ImagesDir);
             OpenDb();
             Backup.TryDelete(backup);
+            Backup.TryDelete(oldImages);
         }
         catch
         {
             if (File.Exists(backup)) File.Move(backup, DbPath, overwrite: true);
+            if (Directory.Exists(oldImages)) { Backup.TryDelete(ImagesDir); Directory.Move(oldImages, ImagesDir); }
             // Reopening before the rethrow leaves the session open on whichever DB is now at
             // DbPath.
             OpenDb();
