@@ -41,7 +41,7 @@ public sealed class LinuxPlatform : IPlatform
 
     public void Open(string pathOrUrl)
     {
-        // xdg-open is run directly, with the path or URL as its argument.
-        Process.Start(new ProcessStartInfo("xdg-open", pathOrUrl) { UseShellExecute = false });
+        // xdg-open is run directly, with the path or URL as its one argument, spaces and all.
+        Process.Start(new ProcessStartInfo("xdg-open", [pathOrUrl]) { UseShellExecute = false });
     }
 }
