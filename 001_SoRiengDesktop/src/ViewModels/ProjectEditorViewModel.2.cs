@@ -7,7 +7,7 @@ using SoRieng.Core.Data;
 using SoRieng.Core.Notifications;
 using SoRieng.Core.Repositories;
 
-namespace SoRieng.Desktop.ViewModels;
+namespace SoRieng.Desktop.ViewModels.OtherDesign;
 
 /// <summary>
 /// Dialog thêm/sửa Dự án + nhắc liên kết tới Hợp đồng (soft FK qua raw_id).

@@ -7,7 +7,7 @@ using SoRieng.Core.Notifications;
 using SoRieng.Core.Repositories;
 using SoRieng.Desktop.Services;
 
-namespace SoRieng.Desktop.ViewModels;
+namespace SoRieng.Desktop.ViewModels.OtherDesign;
 
 /// <summary>Dự án + chi tiết theo dự án.</summary>
 public partial class ProjectsViewModel : ObservableObject

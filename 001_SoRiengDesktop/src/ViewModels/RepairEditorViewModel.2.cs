@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using SoRieng.Core;
 using SoRieng.Core.Notifications;
 
-namespace SoRieng.Desktop.ViewModels;
+namespace SoRieng.Desktop.ViewModels.OtherDesign;
 
 /// <summary>Editor "Phiếu sửa chữa" — Mã, Serial (CheckSerial), Chi phí/Thu.</summary>
 public partial class RepairEditorViewModel : ObservableObject

@@ -11,7 +11,7 @@ using SoRieng.Core.Notifications;
 using SoRieng.Core.Repositories;
 using SoRieng.Desktop.Services;
 
-namespace SoRieng.Desktop.ViewModels;
+namespace SoRieng.Desktop.ViewModels.OtherDesign;
 
 /// <summary>Màn Sửa chữa & bảo hành (raw <c>sc</c>). REST: <c>read-rows/write-rows</c>.</summary>
 public partial class RepairsViewModel : ObservableObject

@@ -5,7 +5,7 @@ using SoRieng.Core.Data;
 using SoRieng.Core.Data.Entities;
 using SoRieng.Core.Services;
 
-namespace SoRieng.Desktop.ViewModels;
+namespace SoRieng.Desktop.ViewModels.OtherDesign;
 
 /// <summary>Type-filter chip value.</summary>
 public sealed record TypeFilter(string Label, string? Q);
