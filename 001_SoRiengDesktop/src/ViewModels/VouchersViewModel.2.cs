@@ -16,10 +16,10 @@ public partial class VouchersViewModel(BranchContext ctx, VoucherQueryService qu
     public IReadOnlyList<TypeFilter> TypeFilters { get; } =
     [
         new("All", VoucherQueryService.FindManyId),
-        new(VoucherType.Phiếu_Bán.Vietnamese(), null),
-        new(VoucherType.Phiếu_Nhập.Vietnamese(), null),
-        new(VoucherType.Phiếu_Trả_về_từ_nganh_hàng.Vietnamese(), null),
-        new(VoucherType.Phiếu_Xuất_cho_ngành_hàng.Vietnamese(), null),
+        new(VoucherType.Phiếu_Bán.Vietnamese(), nameof(VoucherType.Phiếu_Bán)),
+        new(VoucherType.Phiếu_Nhập.Vietnamese(), nameof(VoucherType.Phiếu_Nhập)),
+        new(VoucherType.Phiếu_Trả_về_từ_nganh_hàng.Vietnamese(), nameof(VoucherType.Phiếu_Trả_về_từ_nganh_hàng)),
+        new(VoucherType.Phiếu_Xuất_cho_ngành_hàng.Vietnamese(), nameof(VoucherType.Phiếu_Xuất_cho_ngành_hàng)),
     ];
 
     public IReadOnlyList<string> Periods { get; } = ["This month", "Last month", "2026", "2025", "2024"];
