@@ -63,8 +63,8 @@ public partial class ProjectsViewModel : ObservableObject
 
     partial void OnSelectedChanged(ProjectItem? value)
     {
-        // The load task is discarded. Quick selection changes can start overlapping loads, and
-        // whichever finishes last fills the detail lists.
+        // The load task is discarded. Quick selection changes can start overlapping loads; only
+        // the one for the row still selected fills the detail lists.
         _ = LoadDetailAsync(value);
     }
 
@@ -96,6 +96,7 @@ public partial class ProjectsViewModel : ObservableObject
     {
         // A null id loads the empty context with its placeholder title.
         var ctx = await _details.LoadAsync(item?.P.Id, ct);
+        if (item != Selected) return;
 
         DetailTitle = ctx.DetailTitle;
         Kpis = ctx.Kpis;
