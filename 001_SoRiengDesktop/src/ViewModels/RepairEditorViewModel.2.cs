@@ -87,8 +87,11 @@ public partial class RepairEditorViewModel : ObservableObject
     private Task SaveAsync(CancellationToken ct)
     {
         // A return earlier than the receipt keeps the editor open. Equal values pass. The
-        // comparison includes any time part.
+        // comparison includes any time part. A cost or charge that is not a whole number keeps it
+        // open too, rather than saving 0.
         if (ReceivedDate.HasValue && ReturnedDate.HasValue && ReturnedDate.Value < ReceivedDate.Value)
+            return Task.CompletedTask;
+        if (!long.TryParse(CostText, out _) || !long.TryParse(ChargeText, out _))
             return Task.CompletedTask;
         CloseRequested?.Invoke(this, true);
         return Task.CompletedTask;

@@ -40,8 +40,8 @@ public partial class RepairsViewModel : ObservableObject
         var created = new RepairEditorViewModel(Post);
         created.CloseRequested += async (_, saved) =>
         {
-            // Save goes through DoSaveAsync, which repeats the date check. If that check fails,
-            // the editor stays open.
+            // Save goes through DoSaveAsync, which repeats the date and number checks. If one
+            // fails, the editor stays open.
             if (saved) await DoSaveAsync(CancellationToken.None);
             else Editor = null;
         };
@@ -54,6 +54,8 @@ public partial class RepairsViewModel : ObservableObject
     {
         if (Editor is null || _proxy is null) return;
         if (Editor.ReceivedDate.HasValue && Editor.ReturnedDate.HasValue && Editor.ReturnedDate.Value < Editor.ReceivedDate.Value)
+            return;
+        if (!long.TryParse(Editor.CostText, out _) || !long.TryParse(Editor.ChargeText, out _))
             return;
         var payload = Editor.ToPayload();
         // Each save sends exactly one row inside the "changes" array.
