@@ -183,8 +183,12 @@ public static class Pdf
             c.DrawLine(Left, y, Right, y, Rule);
         }
 
-        // A new page is started unless at least 140pt is left for the totals block.
-        BreakPage(140);
+        // QUOTE's Paid/Remaining are meaningless (never a payment), so the bank
+        // block keys off the net amount instead.
+        long due = quote ? row.Net : row.Remaining;
+        // A new page is started unless at least 140pt is left for the totals block, or 187pt when
+        // the payment QR (12 + 96) follows the totals (65) and the note (14).
+        BreakPage(shop.HasBank && due > 0 ? 187 : 140);
         void Total(string label, long value, SKPaint f)
         {
             y += 13;
@@ -195,9 +199,6 @@ public static class Pdf
         // The discount is printed as a negative amount.
         if (v.Discount > 0) Total("Giảm giá:", -v.Discount, body);
         Total(quote ? "Tổng báo giá:" : "Tổng thanh toán:", row.Net, bold);
-        // QUOTE's Paid/Remaining are meaningless (never a payment), so the bank
-        // block keys off the net amount instead.
-        long due = quote ? row.Net : row.Remaining;
         if (!quote)
         {
             Total("Đã trả:", row.Paid, body);
