@@ -94,9 +94,11 @@ public sealed partial class MoreViewModel : PageViewModel
     private void SetLogo(string rel)
     {
         Logo = rel;
-        // The old image is dropped first, so a logo that fails to load never leaves the previous
-        // one on screen.
+        // The old image is dropped and freed first, so a logo that fails to load never leaves the
+        // previous one on screen.
+        var old = LogoImage;
         LogoImage = null;
+        old?.Dispose();
         var abs = _session.ImageFile(rel);
         if (abs != null && File.Exists(abs))
         {

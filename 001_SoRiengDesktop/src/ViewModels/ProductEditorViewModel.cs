@@ -78,8 +78,10 @@ public sealed partial class ProductEditorViewModel : DialogViewModel
     /// <summary>Nạp ảnh để xem trước (null nếu chưa có/không còn file).</summary>
     private void LoadImage()
     {
-        // Cleared first so a missing or unreadable file leaves no old preview.
+        // Cleared first so a missing or unreadable file leaves no old preview; the old one is freed.
+        var old = Image;
         Image = null;
+        old?.Dispose();
         var file = AppState.Session.ImageFile(ImagePath);
         if (file != null && File.Exists(file)) { try { Image = new Bitmap(file); } catch { } }
     }
@@ -96,7 +98,7 @@ public sealed partial class ProductEditorViewModel : DialogViewModel
     /// <summary>
     /// Only clears the form; the stored path changes when Save runs.
     /// </summary>
-    [RelayCommand] private void RemoveImage() { ImagePath = ""; Image = null; }
+    [RelayCommand] private void RemoveImage() { ImagePath = ""; LoadImage(); }
 
     [RelayCommand]
     private async Task Save()

@@ -679,8 +679,11 @@ namespace SoRieng.Desktop.Views
             return button;
         }
 
-        private static Bitmap LoadAsset(string fileName) =>
-            new Bitmap(AssetLoader.Open(new Uri("avares://SoRieng/Assets/" + fileName)));
+        private static Bitmap LoadAsset(string fileName)
+        {
+            using var stream = AssetLoader.Open(new Uri("avares://SoRieng/Assets/" + fileName));
+            return new Bitmap(stream);
+        }
 
         private static Control BuildBankItem(SoRieng.Core.IO.VietQr.Bank bank) =>
             new TextBlock { Text = bank?.Name };
