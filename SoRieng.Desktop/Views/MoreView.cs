@@ -8,7 +8,7 @@ public partial class MoreView : UserControl
 {
     public MoreView()
     {
-        // Loads the layout from the markup; without it the view stays empty.
+        // Builds the layout in code (MoreView.Layout.cs); without it the view stays empty.
         InitializeComponent();
     }
 }
