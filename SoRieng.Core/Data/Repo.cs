@@ -657,7 +657,7 @@ public sealed class Repo(Db db)
 
         var now = Clock.Now;
         var id = input.Id;
-        var v1 = new Voucher
+        var voucher = new Voucher
         {
             Code = code, Type = type, Date = input.Date, PartnerId = partnerId,
             ShippingFee = input.ShippingFee, OtherFee = input.OtherFee, Note = input.Note.Trim(),
@@ -673,7 +673,7 @@ public sealed class Repo(Db db)
                                      projectId, discount, status, refVoucherId, reasonId)
                 VALUES (@Code, @Type, @Date, @PartnerId, @ShippingFee, @OtherFee, @Note, @CreatedAt, @UpdatedAt,
                         @ProjectId, @Discount, @Status, @RefVoucherId, @ReasonId)
-                """, v1);
+                """, voucher);
         }
         else
         {
@@ -681,17 +681,17 @@ public sealed class Repo(Db db)
             var old = VoucherById(id) ?? throw new AppException("Phiếu không còn tồn tại");
             // The type is fixed once saved. Stock, serial and balance rules all depend on it.
             if (old.Type != type) { throw new AppException("Không đổi được loại phiếu"); }
-            v1.Id = old.Id;
+            voucher.Id = old.Id;
             // The creation time is carried over from the stored row. Only UpdatedAt moves.
-            v1.CreatedAt = old.CreatedAt;
-            v1.UpdatedAt = now;
+            voucher.CreatedAt = old.CreatedAt;
+            voucher.UpdatedAt = now;
             Db.Execute(
                 """
                 UPDATE voucher SET code=@Code, type=@Type, date=@Date, partnerId=@PartnerId, shippingFee=@ShippingFee, otherFee=@OtherFee,
                   note=@Note, updatedAt=@UpdatedAt, projectId=@ProjectId, discount=@Discount, status=@Status,
                   refVoucherId=@RefVoucherId, reasonId=@ReasonId
                 WHERE id=@Id
-                """, v1);
+                """, voucher);
             // Serial links are removed before the lines are deleted. UnlinkSerials finds the links
             // through this voucher's voucher_line rows, so with the order reversed the subquery
             // would find no lines and the old links would stay.
@@ -723,17 +723,17 @@ public sealed class Repo(Db db)
             // case collapse to the first spelling.
             foreach (var sn in ln.SerialList.Select(s => s.Trim()).Where(s => s.Length > 0).DistinctBy(s => s.ToUpperInvariant()))
             {
-                var sner = SerialFind(sn);
-                if (sner != null && sner.ProductId != ln.ProductId)
+                var existing = SerialFind(sn);
+                if (existing != null && existing.ProductId != ln.ProductId)
                 {
-                    var owner = ProductById(sner.ProductId)?.Model ?? "?";
+                    var owner = ProductById(existing.ProductId)?.Model ?? "?";
                     throw new AppException($"SN {sn} thuộc model {owner}, không phải {product.Model}");
                 }
                 // The last move excludes this voucher. For an edit its old links are already gone,
                 // and for any save this ignores links made by earlier lines of the same save.
                 // "Last" means latest by voucher date, then id, so a backdated voucher does not
                 // become the latest move.
-                var last = sner == null ? null : SerialLastType(sner.Id, id);
+                var last = existing == null ? null : SerialLastType(existing.Id, id);
                 switch (type)
                 {
                     // Serial rules. IN refuses a serial whose last move is a stock-in type. RET_IN
@@ -751,7 +751,7 @@ public sealed class Repo(Db db)
                 }
                 // An unknown serial is created under this line's product, including on sale-side
                 // types.
-                var serialId = sner?.Id ?? Db.Insert("INSERT INTO serial (serial, productId, note) VALUES (@sn, @pid, '')", new { sn, pid = ln.ProductId });
+                var serialId = existing?.Id ?? Db.Insert("INSERT INTO serial (serial, productId, note) VALUES (@sn, @pid, '')", new { sn, pid = ln.ProductId });
                 Db.Execute("INSERT OR IGNORE INTO line_serial (lineId, serialId) VALUES (@lineId, @serialId)",
                     new { lineId, serialId });
             }
@@ -772,7 +772,6 @@ public sealed class Repo(Db db)
                 // otherwise paid. This matches the balance formula, where RECEIVE lowers and PAY
                 // raises a partner's balance.
                 var p = new Payment { Date = input.Date, Type = VoucherType.DebtSign(type) > 0 ? "RECEIVE" : "PAY" };
-                paid = input.PaidNow;
                 p.Amount = paid.Value;
                 p.PartnerId = partnerId;
                 p.VoucherId = id;
@@ -785,8 +784,7 @@ public sealed class Repo(Db db)
         {
             // A sale made from a quote marks that quote WON. A reference to a missing voucher or a
             // non-quote is ignored. This also runs again on every edit of the sale.
-            var refOut = input.RefVoucherId;
-            if (refOut is { } r)
+            if (input.RefVoucherId is { } r)
             {
                 var quote = VoucherById(r);
                 if (quote?.Type == "QUOTE")
@@ -1006,7 +1004,7 @@ public sealed class Repo(Db db)
         // The code, date and createdAt all come from the same instant.
         return Db.Insert(
             "INSERT INTO stocktake (code, date, status, note, adjVoucherId, createdAt) VALUES (@code, @now, @s, @note, NULL, @now)",
-            new { code = NextStocktakeCode(now), now, s = "OPEN", note });
+            new { code = NextStocktakeCode(now), now, s = StocktakeStatus.Open, note });
     });
 
     /// <summary>Đếm một sản phẩm: cộng vào số đếm, hoặc đặt thẳng giá trị.</summary>
@@ -1042,7 +1040,7 @@ public sealed class Repo(Db db)
         // Once a session is DONE it cannot be finished again, so no second adjustment voucher is
         // made.
         var st = StocktakeById(stocktakeId) ?? throw new AppException("Phiên kiểm kê không tồn tại");
-        if (st.Status == "DONE") { throw new AppException("Phiên đã chốt"); }
+        if (st.Status == StocktakeStatus.Done) { throw new AppException("Phiên đã chốt"); }
         // The difference is measured against stock at finish time, not the systemQty snapshot, so
         // moves made during the count are accounted for. Example: counted 8, stock 10 gives an ADJ
         // line of −2 at the average cost.
@@ -1060,7 +1058,7 @@ public sealed class Repo(Db db)
         });
         // The session is closed even when nothing differed.
         Db.Execute("UPDATE stocktake SET status = @s, adjVoucherId = @adjId WHERE id = @stocktakeId",
-            new { s = "DONE", adjId, stocktakeId });
+            new { s = StocktakeStatus.Done, adjId, stocktakeId });
         return adjId;
     });
 

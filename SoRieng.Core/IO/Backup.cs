@@ -53,7 +53,7 @@ public sealed class Backup(Session session)
             var partPath = file + ".part";
             using (var input = File.OpenRead(zip))
             using (var output = File.Create(partPath))
-                BackupCrypto.Encrypt(input, output, key.Item1, key.Item2, 120000);
+                BackupCrypto.Encrypt(input, output, key.Key, key.Salt, BackupCrypto.Iterations);
             File.Move(partPath, file, overwrite: true);
             // Recorded only after the move succeeds, so a failed auto backup is retried on the
             // next call.

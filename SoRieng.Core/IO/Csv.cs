@@ -67,7 +67,7 @@ public static class Csv
         int bestCount = 0;
         // Ties keep the earlier separator because the test is strict: in "a;b,c" each appears
         // once, so comma wins.
-        foreach (char sep in $"{','}{';'}{'\t'}")
+        foreach (char sep in ",;\t")
         {
             int count = 0;
             bool quoted = false;

@@ -6,14 +6,14 @@ using SoRieng.Core.Data;
 /// <summary>Export tồn kho / phiếu / chi phí, import từ file mẫu (dòng đầu là tên cột).</summary>
 public sealed class CsvService
 {
-    readonly Repo gz;
-    public CsvService(Repo repo) { gz = repo; }
+    readonly Repo _repo;
+    public CsvService(Repo repo) { _repo = repo; }
     // ---- Export ----
     /// <summary>Tồn kho hiện tại</summary>
     public string ExportProducts()
     {
         var rows = new List<IReadOnlyList<string>> { CsvSchema.ProductColumns };
-        foreach (ProductRow r in gz.ProductRows())
+        foreach (ProductRow r in _repo.ProductRows())
         {
             Product p = r.P;
             rows.Add(new[] { p.Sku, p.Model, p.Name, r.CategoryName ?? "", p.Spec, p.Unit,
@@ -29,11 +29,11 @@ public sealed class CsvService
     {
         var rows = new List<IReadOnlyList<string>> { CsvSchema.VoucherColumns };
         // These lookups are built once so the line loop does not query per line.
-        var cats = gz.Categories().ToDictionary(c => c.Id);
-        var prods = gz.Products().ToDictionary(p => p.Id);
-        Dictionary<long, VoucherRow> rowByVoucher = gz.VoucherRows()
+        var cats = _repo.Categories().ToDictionary(c => c.Id);
+        var prods = _repo.Products().ToDictionary(p => p.Id);
+        Dictionary<long, VoucherRow> rowByVoucher = _repo.VoucherRows()
             .ToDictionary(r => r.V.Id, r => r);
-        foreach (Voucher v in gz.Vouchers())
+        foreach (Voucher v in _repo.Vouchers())
         {
             // The range is half-open: from is included and to is excluded. The defaults cover
             // every date.
@@ -41,7 +41,7 @@ public sealed class CsvService
             // When there is no summary row, partner, paid and project are exported blank.
             rowByVoucher.TryGetValue(v.Id, out VoucherRow? head);
             int first = 0;
-            foreach (VoucherLine l in gz.Lines(v.Id))
+            foreach (VoucherLine l in _repo.Lines(v.Id))
             {
                 // Lines whose product is missing from the lookup are left out and do not advance
                 // the first-line counter.
@@ -55,7 +55,7 @@ public sealed class CsvService
                     head?.PartnerName ?? "", head?.PartnerPhone ?? "",
                     p.Sku, p.Model, p.Name, p.CategoryId != null && cats.TryGetValue(p.CategoryId.Value, out Category? c) ? c.Name : "",
                     p.Spec, l.Qty.ToString(), l.UnitPrice.ToString(),
-                    string.Join("|", gz.SerialsOfLine(l.Id)),
+                    string.Join("|", _repo.SerialsOfLine(l.Id)),
                     isFirst ? v.ShippingFee.ToString() : "", isFirst ? v.OtherFee.ToString() : "", isFirst ? v.Note : "",
                     isFirst ? v.Discount.ToString() : "",
                     isFirst && VoucherType.HasPayment(v.Type) ? (head?.Paid ?? 0).ToString() : "",
@@ -71,7 +71,7 @@ public sealed class CsvService
     {
         var rows = new List<IReadOnlyList<string>> { CsvSchema.ExpenseColumns };
         // Rows are sorted by date so the file reads chronologically.
-        foreach (ExpenseRow r in gz.ExpenseRows().OrderBy(r => r.E.Date))
+        foreach (ExpenseRow r in _repo.ExpenseRows().OrderBy(r => r.E.Date))
         {
             rows.Add(new[] { Csv.FormatDate(r.E.Date), r.CategoryName ?? "", r.E.Amount.ToString(),
                 r.PartnerName ?? "", r.ProjectName ?? "", r.E.Note });
@@ -147,8 +147,8 @@ public sealed class CsvService
     {
         string n = name.Trim();
         if (n.Length == 0) { return null; }
-        Project? p = gz.ProjectByName(n);
-        return p != null ? p.Id : gz.SaveProject(new Project { Name = n });
+        Project? p = _repo.ProjectByName(n);
+        return p != null ? p.Id : _repo.SaveProject(new Project { Name = n });
     }
 
     ImportReport ImportProducts(List<CsvRow> rows)
@@ -162,9 +162,9 @@ public sealed class CsvService
                 if (model.Length == 0) { rep.Messages.Add($"Dòng {r.LineNo}: thiếu model"); continue; }
                 string sku = r["sku"];
                 // Lookup is by SKU first. If the SKU is blank or not found, the model is used.
-                Product? existing = sku.Length > 0 ? gz.ProductBySku(sku) : null;
-                existing ??= gz.ProductByModel(model);
-                long? cat = r["category"].Length > 0 ? gz.GetOrCreateCategory(r["category"]) : null;
+                Product? existing = sku.Length > 0 ? _repo.ProductBySku(sku) : null;
+                existing ??= _repo.ProductByModel(model);
+                long? cat = r["category"].Length > 0 ? _repo.GetOrCreateCategory(r["category"]) : null;
                 // Blank cells keep the current value of an existing product. The model is always
                 // overwritten.
                 Product p = existing?.Copy() ?? new Product { Sku = sku, Model = model };
@@ -187,7 +187,7 @@ public sealed class CsvService
                     "" => p.Kind,
                     _ => ProductKind.GOODS,
                 };
-                gz.SaveProduct(p);
+                _repo.SaveProduct(p);
                 // A row counts as added only when neither the SKU nor the model matched.
                 if (existing == null) { rep.Added++; } else { rep.Updated++; }
             }
@@ -225,7 +225,7 @@ public sealed class CsvService
                 // A voucher whose code already exists is counted as skipped and never updated.
                 // Vouchers without a code are never skipped, so importing the same file twice
                 // duplicates them.
-                if (code.Length > 0 && gz.VoucherByCode(code) != null) { rep.Skipped++; continue; }
+                if (code.Length > 0 && _repo.VoucherByCode(code) != null) { rep.Skipped++; continue; }
                 string type = Csv.ParseType(head["type"])
                     ?? throw new AppException($"type phải là IN, OUT, QUOTE, USE, RET_IN, RET_OUT (đang là \"{head["type"]}\")");
                 long date = Csv.ParseDate(head["date"])
@@ -237,7 +237,7 @@ public sealed class CsvService
                 // used only when no row has a paid cell.
                 long defaultPaid = lines.Sum(l => l.Qty * l.UnitPrice) - discount;
                 string? paidCell = group.Select(x => x["paid"]).FirstOrDefault(x => x.Length > 0);
-                gz.SaveVoucher(new VoucherInput
+                _repo.SaveVoucher(new VoucherInput
                 {
                     Code = code, Type = type, Date = date,
                     PartnerName = head["partner"], PartnerPhone = head["partner_phone"],
@@ -263,18 +263,18 @@ public sealed class CsvService
         string sku = r["sku"];
         string model = r["model"];
         // Same matching order as the product import: SKU, then model.
-        Product? p = (sku.Length > 0 ? gz.ProductBySku(sku) : null) ?? (model.Length > 0 ? gz.ProductByModel(model) : null);
+        Product? p = (sku.Length > 0 ? _repo.ProductBySku(sku) : null) ?? (model.Length > 0 ? _repo.ProductByModel(model) : null);
         List<string> serials = Csv.SplitSerials(r["serials"]);
         if (p == null)
         {
             if (model.Length == 0) { throw new AppException($"dòng {r.LineNo} thiếu sku/model"); }
-            long? cat = gz.GetOrCreateCategory(r["category"]);
-            long id = gz.SaveProduct(new Product
+            long? cat = _repo.GetOrCreateCategory(r["category"]);
+            long id = _repo.SaveProduct(new Product
             {
                 Sku = sku, Model = model, Name = r["name"], Spec = r["spec"],
                 CategoryId = cat, TrackSerial = serials.Count > 0,
             });
-            p = gz.ProductById(id)!;
+            p = _repo.ProductById(id)!;
             rep.Messages.Add($"Phiếu {label}: tạo mới sản phẩm {model}");
             // For stock-reducing types, a product created here has no prior stock, so the user is
             // warned.
@@ -302,12 +302,12 @@ public sealed class CsvService
                 long amount = Csv.ParseLong(r["amount"]) ?? throw new AppException("thiếu amount");
                 // Expenses without a category are filed under "Khác", which is created if missing.
                 string catName = r["category"].Length > 0 ? r["category"] : "Khác";
-                ExpenseCategory? cat = gz.ExpenseCategoryByName(catName);
-                long catId = cat != null ? cat.Id : gz.SaveExpenseCategory(new ExpenseCategory { Name = catName });
-                gz.SaveExpense(new Expense
+                ExpenseCategory? cat = _repo.ExpenseCategoryByName(catName);
+                long catId = cat != null ? cat.Id : _repo.SaveExpenseCategory(new ExpenseCategory { Name = catName });
+                _repo.SaveExpense(new Expense
                 {
                     Date = date, CategoryId = catId, Amount = amount,
-                    PartnerId = gz.GetOrCreatePartner(r["partner"], "", null),
+                    PartnerId = _repo.GetOrCreatePartner(r["partner"], "", null),
                     ProjectId = ProjectId(r["project"]), Note = r["note"],
                 });
                 rep.Added++;

@@ -30,7 +30,7 @@ public sealed partial class StocktakeViewModel : PageViewModel
     [ObservableProperty] private string _countText = "";
     [ObservableProperty] private string _footer = "";
 
-    public bool IsOpen => Session?.Status == "OPEN";
+    public bool IsOpen => Session?.Status == StocktakeStatus.Open;
     public string DetailTitle => Session is null ? "Tạo hoặc chọn 1 phiên kiểm kê"
         : $"{Session.Code} · {Fmt.Date(Session.Date)} · {(IsOpen ? "đang đếm" : "đã chốt")}";
 
@@ -46,7 +46,7 @@ public sealed partial class StocktakeViewModel : PageViewModel
         Sessions = AppState.Repo.Stocktakes();
         // Keeps the same session selected across a reload by id, otherwise falls back to the first
         // session still open; null when there is none.
-        Session = Sessions.FirstOrDefault(s => s.Id == keep) ?? Sessions.FirstOrDefault(s => s.Status == "OPEN");
+        Session = Sessions.FirstOrDefault(s => s.Id == keep) ?? Sessions.FirstOrDefault(s => s.Status == StocktakeStatus.Open);
         LoadLines();
     }
 
@@ -67,7 +67,7 @@ public sealed partial class StocktakeViewModel : PageViewModel
     private async Task NewSession()
     {
         // Only warns; confirming still leaves more than one session open.
-        if (Sessions.Any(s => s.Status == "OPEN")
+        if (Sessions.Any(s => s.Status == StocktakeStatus.Open)
             && !await Ui.Confirm("Đang có phiên kiểm kê chưa chốt. Vẫn tạo phiên mới?", "Đồng ý"))
             return;
         long id = 0;
