@@ -42,25 +42,25 @@ public partial class ProjectEditorViewModel : ObservableObject
         _contracts = contracts;
     }
 
-    /// <summary>Tải Đối tác; chỉnh sửa nạp sẵn dòng <paramref name="e"/>.</summary>
-    public async Task InitAsync(ProjectRow? e, CancellationToken ct = default)
+    /// <summary>Tải Đối tác; chỉnh sửa nạp sẵn dòng <paramref name="row"/>.</summary>
+    public async Task InitAsync(ProjectRow? row, CancellationToken ct = default)
     {
         Partners = await _partners.ListNamesAsync(ct);
-        if (e is null) return;
-        Name = e.Name;
+        if (row is null) return;
+        Name = row.Name;
         // Partner is looked up by Id in the list just loaded, so the chosen item is the instance
         // the dropdown holds. An Id missing from that list leaves Partner null.
-        Partner = e.PartnerId is { } pid ? Partners.FirstOrDefault(p => p.Id == pid) : null;
-        ContractText = e.ContractId is { } cid
+        Partner = row.PartnerId is { } pid ? Partners.FirstOrDefault(p => p.Id == pid) : null;
+        ContractText = row.ContractId is { } cid
             ? ((await _contracts.GetAsync(cid, ct))?.No ?? "")
             : "";
         // Missing or unparseable raw dates become null instead of failing. Parsing follows the
         // current culture.
-        StartDate = DateTime.TryParse(e.StartDateRaw, out var d1) ? d1 : null;
-        EndDate = DateTime.TryParse(e.EndDateRaw, out var d2) ? d2 : null;
+        StartDate = DateTime.TryParse(row.StartDateRaw, out var d1) ? d1 : null;
+        EndDate = DateTime.TryParse(row.EndDateRaw, out var d2) ? d2 : null;
         // An empty stored status keeps the "ACTIVE" default.
-        Status = string.IsNullOrEmpty(e.Status) ? Status : e.Status;
-        Note = e.Note ?? "";
+        Status = string.IsNullOrEmpty(row.Status) ? Status : row.Status;
+        Note = row.Note ?? "";
     }
 
     /// <summary>Payload lưu + gắn liên kết soft FK: ghi raw_id (không hàng số) cho khoá.</summary>

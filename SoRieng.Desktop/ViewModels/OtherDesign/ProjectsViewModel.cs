@@ -15,7 +15,7 @@ public partial class ProjectsViewModel : ObservableObject
     /// <summary>
     /// The first entry, "Tất cả", must stay equal to the initial Filter value.
     /// </summary>
-    private static readonly string[] F = { "Tất cả", "Đang chạy", "Hoàn thành", "Tạm dừng" };
+    private static readonly string[] FilterLabels = { "Tất cả", "Đang chạy", "Hoàn thành", "Tạm dừng" };
 
     private readonly IProjectRepository _repo;
     private readonly IProjectDetailRepository _details;
@@ -27,7 +27,7 @@ public partial class ProjectsViewModel : ObservableObject
     private readonly Func<string, Task<Post?>>? _fetchGet;
 
     [ObservableProperty] public partial string Query { get; set; } = "";
-    public IReadOnlyList<string> Filters => F;
+    public IReadOnlyList<string> Filters => FilterLabels;
     [ObservableProperty] public partial string Filter { get; set; } = "Tất cả";
     [ObservableProperty] public partial string Footer { get; set; } = "";
     [ObservableProperty] public partial IReadOnlyList<ProjectItem> Rows { get; set; } = Array.Empty<ProjectItem>();

@@ -8,7 +8,7 @@ using SoRieng.Core.Services;
 namespace SoRieng.Desktop.ViewModels.OtherDesign;
 
 /// <summary>Type-filter chip value.</summary>
-public sealed record TypeFilter(string Label, string? Q);
+public sealed record TypeFilter(string Label, string? Type);
 
 public partial class VouchersViewModel(BranchContext ctx, VoucherQueryService query, IVoucherPrintService print)
     : ViewModelBase
@@ -57,7 +57,7 @@ public partial class VouchersViewModel(BranchContext ctx, VoucherQueryService qu
 
         var (from, to) = PeriodRange();
         // TypeFilter starts unset, so until a chip is chosen the type argument is null.
-        var (page, total) = await query.FindAsync(ctx.OpenBranch, TypeFilter?.Q, from, to, Query);
+        var (page, total) = await query.FindAsync(ctx.OpenBranch, TypeFilter?.Type, from, to, Query);
         Rows = page;
         Footer = $"{page.Count} of {total} vouchers";
     }
