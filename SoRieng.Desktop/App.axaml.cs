@@ -73,15 +73,15 @@ public sealed class ViewLocator : IDataTemplate
         // Every "ViewModel" in the full name is replaced, e.g.
         // SoRieng.Desktop.ViewModels.ExpenseCategoriesViewModel becomes
         // SoRieng.Desktop.Views.ExpenseCategoriesView.
-        var vmName = data!.GetType().FullName!
+        var viewName = data!.GetType().FullName!
             .Replace(".ViewModels.", ".Views.")
             .Replace("ViewModel", "View");
         // A name without an assembly qualifier is looked up only in this assembly and the core
         // library.
-        var type = Type.GetType(vmName);
+        var type = Type.GetType(viewName);
         if (type == null)
         {
-            return new TextBlock { Text = "Chưa có giao diện: " + vmName };
+            return new TextBlock { Text = "Chưa có giao diện: " + viewName };
         }
         // The view needs a public parameterless constructor.
         return (Control)Activator.CreateInstance(type)!;

@@ -90,7 +90,7 @@ public static class Pdf
         float y;
 
         void Line(string t, float x, SKPaint? f = null, SKColor? color = null) => Text(c, t, x, y, f ?? bold, SKTextAlign.Left, color);
-        void Right2(string t, float x, SKPaint? f = null) => Text(c, t, x, y, f ?? bold, SKTextAlign.Right);
+        void RightAligned(string t, float x, SKPaint? f = null) => Text(c, t, x, y, f ?? bold, SKTextAlign.Right);
         void Center(string t, SKPaint? f = null, SKColor? color = null) => Text(c, t, W / 2, y, f ?? bold, SKTextAlign.Center, color);
 
         Voucher v = row.V;
@@ -124,7 +124,7 @@ public static class Pdf
         y += 13; Center("Số: " + v.Code + "   Ngày: " + Fmt.Date(v.Date), body);
 
         y += 18; Line("Khách hàng: " + row.PartnerName, Left, body);
-        if (!string.IsNullOrWhiteSpace(row.PartnerPhone)) Right2("ĐT: " + row.PartnerPhone, Right, body);
+        if (!string.IsNullOrWhiteSpace(row.PartnerPhone)) RightAligned("ĐT: " + row.PartnerPhone, Right, body);
         if (row.ProjectName is not null) { y += 11; Line("Công trình: " + row.ProjectName, Left, small, Grey); }
 
         // XQty, XPrice and XTotal are right edges for right-aligned numbers. XName is a left edge.
@@ -159,9 +159,9 @@ public static class Pdf
             y += 12;
             Text(c, (i + 1).ToString(), XNo, y, body, SKTextAlign.Left);
             Text(c, Fit(l.Model, 34), XName, y, bold, SKTextAlign.Left);
-            Right2($"{l.Qty} {l.Unit}", XQty, body);
-            Right2(Fmt.Num(l.UnitPrice), XPrice, body);
-            Right2(Fmt.Num(l.Total), XTotal, body);
+            RightAligned($"{l.Qty} {l.Unit}", XQty, body);
+            RightAligned(Fmt.Num(l.UnitPrice), XPrice, body);
+            RightAligned(Fmt.Num(l.Total), XTotal, body);
             if (!string.IsNullOrWhiteSpace(l.Name))
             {
                 y += 10; Text(c, Fit(l.Name, 60), XName, y, small, SKTextAlign.Left, Grey);

@@ -8,7 +8,6 @@ using SoRieng.Core.Data;
 using SoRieng.Core.IO;
 using SoRieng.Core.Util;
 using SoRieng.Desktop.Services;
-using Periods_ = SoRieng.Desktop.Services.Periods;
 
 namespace SoRieng.Desktop.ViewModels;
 
@@ -26,7 +25,7 @@ public sealed partial class ExpensesViewModel : PageViewModel
     [ObservableProperty] private string _footer = "";
 
     public override string Title => "Chi phí";
-    public IReadOnlyList<string> Periods { get; } = Periods_.All;
+    public IReadOnlyList<string> Periods { get; } = Services.Periods.All;
 
     public override void Reload()
     {
@@ -52,7 +51,7 @@ public sealed partial class ExpensesViewModel : PageViewModel
     private void Apply()
     {
         // A null range means no date limit.
-        var range = Periods_.Range(Period);
+        var range = Services.Periods.Range(Period);
         Rows = _all.Where(r =>
             (range is not { } g || g.Contains(r.E.Date)) &&
             (Category is not { Id: not null } || r.E.CategoryId == Category.Id) &&
@@ -137,7 +136,7 @@ public sealed partial class ExpenseEditorViewModel : DialogViewModel
         // Changes go to a copy, so the Expense passed in is left untouched if the save fails or
         // the dialog is cancelled.
         var x = _e.Copy();
-        x.Date = Periods_.ToMillis(Date, _e.Date);
+        x.Date = Services.Periods.ToMillis(Date, _e.Date);
         x.CategoryId = Category?.Id;
         // An empty or unparsable amount is saved as 0.
         x.Amount = Csv.ParseLong(AmountText) ?? 0;

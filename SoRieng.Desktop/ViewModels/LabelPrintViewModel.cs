@@ -48,8 +48,8 @@ public sealed partial class LabelPrintViewModel : DialogViewModel
         r.PutSetting(KeyW, w.ToString()); r.PutSetting(KeyH, h.ToString()); r.PutSetting(KeyFooter, Footer.Trim());
 
         // Product labels are capped at 500. For example, 800 copies gives 500 labels.
-        var labels = Enumerable.Repeat(new Services.Label("DDA:P:" + _p.Sku, _p.Model, _p.Sku, _p.Name), Math.Min(n, 500)).ToList();
-        if (WithSerials) labels.AddRange(_serials.Select(s => new Services.Label("DDA:S:" + s, _p.Model, "SN: " + s, _p.Sku)));
+        var labels = Enumerable.Repeat(new Services.Label(Pdf.ProductQr + _p.Sku, _p.Model, _p.Sku, _p.Name), Math.Min(n, 500)).ToList();
+        if (WithSerials) labels.AddRange(_serials.Select(s => new Services.Label(Pdf.SerialQr + s, _p.Model, "SN: " + s, _p.Sku)));
         // With zero copies and no serial labels there is nothing to print, and the dialog stays
         // open.
         if (labels.Count == 0) return;

@@ -64,7 +64,7 @@ public sealed partial class RepairsViewModel : PageViewModel
                 _ => RepairStatus.Label(r.R.Status) == Filter,
             };
             if (!ok) return false;
-            if (range is { } range1 && !range1.Contains(r.R.ReceivedDate)) return false;
+            if (range is { } rg && !rg.Contains(r.R.ReceivedDate)) return false;
             // The text match runs last, after the cheaper status and date checks.
             return Text.Matches(Query, r.R.Code, r.R.Serial, r.Title, r.PartnerName, r.PartnerPhone, r.R.Issue, r.R.Note);
         }).ToList();

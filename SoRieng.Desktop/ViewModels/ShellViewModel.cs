@@ -88,7 +88,7 @@ public sealed partial class ShellViewModel : ViewModelBase
     {
         // Changing the page reloads More before its tab is set.
         SelectedPage = More;
-        More.SelectedTab = 1;
+        More.SelectedTab = MoreViewModel.LicenseTab;
     }
 
     [RelayCommand]

@@ -120,8 +120,7 @@ public sealed partial class StatsViewModel : PageViewModel
 
         // The monthly breakdown drops the date range and covers all of Year, so months are not
         // limited to the selected one.
-        var byM = Stats.Monthly(_data, Year, f with { Range = null });
-        Monthly = byM.Select((x, i) => new MonthRow($"Tháng {i + 1}", x)).ToList();
+        Monthly = Stats.Monthly(_data, Year, f with { Range = null }).Select((x, i) => new MonthRow($"Tháng {i + 1}", x)).ToList();
 
         TopProducts = Stats.TopProducts(_data.Facts, f).Select(p =>
             new NamedAmount($"{p.Model} · {p.Name}", Fmt.Num(p.Qty), p.Revenue, p.Profit)).ToList();
